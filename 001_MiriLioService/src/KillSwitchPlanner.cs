@@ -81,6 +81,61 @@ internal static class KillSwitchPlanner
     }
 
     /// <summary>
+    /// The filters for a state, layer by layer and highest weight first, so the same state always
+    /// gives the same names in the same order. Unarmed plans nothing.
+    /// </summary>
+    internal static IReadOnlyList<WfpFilter> Plan(KillSwitchState state)
+    {
+        var target = new PlanFilters { filters = [] };
+        if (!state.Armed)
+            return target.filters;
+
+        foreach (var layer in new[] { WfpLayer.ConnectV4, WfpLayer.AcceptV4, WfpLayer.ConnectV6, WfpLayer.AcceptV6 })
+        {
+            var context = new PlanLayer { layer = layer };
+            var v6 = layer is WfpLayer.ConnectV6 or WfpLayer.AcceptV6;
+            var connect = layer is WfpLayer.ConnectV4 or WfpLayer.ConnectV6;
+
+            Permit("loopback", WeightLoopback, [new IsLoopback()], ref target, ref context);
+            foreach (var app in state.TrustedApps)
+                Permit("trusted " + Path.GetFileName(app), WeightTrustedApp, [new AppIdIs(app)], ref target, ref context);
+            if (state.TunnelLuid is { } luid)
+            {
+                Permit("tunnel", WeightTunnel, [new LocalInterfaceIs(luid)], ref target, ref context);
+                // DNS leaves only through the tunnel while it is up; connect layers only.
+                if (connect)
+                    foreach (var protocol in new[] { ProtocolUdp, ProtocolTcp })
+                        target.filters.Add(new WfpFilter("block DNS outside tunnel", layer, WfpAction.Block,
+                            WeightBlockDnsOutsideTunnel, [new RemotePortIs(53), new ProtocolIs(protocol)]));
+            }
+
+            // DHCP (v4 client 68, server 67; v6 client 546, server 547) and, on v6, neighbour discovery.
+            Permit("DHCP", WeightLinkPlumbing,
+                [new ProtocolIs(ProtocolUdp), new LocalPortIs((ushort)(v6 ? 546 : 68)), new RemotePortIs((ushort)(v6 ? 547 : 67))],
+                ref target, ref context);
+            if (v6)
+                foreach (var (network, prefix) in NdpV6)
+                    Permit("NDP", WeightLinkPlumbing, [new ProtocolIs(ProtocolIcmpV6), new RemoteAddressIn(network, prefix)],
+                        ref target, ref context);
+
+            if (state.AllowLan)
+                foreach (var (network, prefix) in v6 ? LanV6 : LanV4)
+                    Permit("LAN", WeightLan, [new RemoteAddressIn(network, prefix)], ref target, ref context);
+
+            // With no resolver known, DNS while down is allowed from any program.
+            if (state.TunnelLuid is null && connect)
+                foreach (var protocol in new[] { ProtocolUdp, ProtocolTcp })
+                    Permit("DNS while down", WeightDnsWhileDown, state.DnsResolverApp is null
+                            ? [new RemotePortIs(53), new ProtocolIs(protocol)]
+                            : [new AppIdIs(state.DnsResolverApp), new RemotePortIs(53), new ProtocolIs(protocol)],
+                        ref target, ref context);
+
+            target.filters.Add(new WfpFilter("block all", layer, WfpAction.Block, WeightBlockAll, []));
+        }
+        return target.filters;
+    }
+
+    /// <summary>
     /// This text doubles as the change-detection signature, so any field it leaves out is invisible
     /// to reapply decisions.
     /// </summary>

@@ -5,10 +5,10 @@ namespace MiriLio.Service;
 /// <param name="AllowLan">Whether local-LAN access is preserved.</param>
 /// <param name="TunnelLuid">Tunnel adapter LUID, or <c>null</c> while no tunnel is up.</param>
 /// <param name="TrustedApps">Executable paths exempt from the kill switch.</param>
-/// <param name="DnsResolverApp">The OS DNS resolver executable.</param>
+/// <param name="DnsResolverApp">The OS DNS resolver executable, or <c>null</c> for any program.</param>
 internal sealed record KillSwitchState(
     bool Armed,
     bool AllowLan,
     ulong? TunnelLuid,
     IReadOnlyList<string> TrustedApps,
-    string DnsResolverApp);
+    string? DnsResolverApp);
