@@ -88,7 +88,7 @@ internal static class PublicIpLookup
         throw last ?? new IOException($"no address for {endpoint.Host}");
     }
 
-    private const int UnicastInterfaceOption = 31; // IPPROTO_IP / IP_UNICAST_IF
+    internal const int UnicastInterfaceOption = 31; // IPPROTO_IP / IP_UNICAST_IF
     private const string TunInterfaceName = "CyberPort";
 
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(8);
@@ -120,7 +120,7 @@ internal static class PublicIpLookup
     }
 
     // The tunnel's network, 172.19.0.0/30.
-    private static bool IsTunNetwork(IPAddress a)
+    internal static bool IsTunNetwork(IPAddress a)
     {
         var b = a.GetAddressBytes();
         return b.Length == 4 && b[0] == 172 && b[1] == 19 && b[2] == 0 && b[3] < 4;

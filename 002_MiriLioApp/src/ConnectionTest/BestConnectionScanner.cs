@@ -1,8 +1,5 @@
 using System.Text.Json;
 using MiriLio.App.Api;
-using MiriLio.App.Pages;
-using MiriLio.App.Services;
-using MiriLio.App.Tunnel;
 
 namespace MiriLio.App.ConnectionTest;
 

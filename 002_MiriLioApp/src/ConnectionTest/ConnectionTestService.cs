@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using IPNetworkInterfaceType = System.Net.NetworkInformation.NetworkInterfaceType;
 
 namespace MiriLio.App.ConnectionTest;
@@ -31,4 +33,47 @@ public sealed record PhysicalInterface(
     /// equality; every other adapter type counts as non-cellular.
     /// </summary>
     public bool IsCellular => Type is IPNetworkInterfaceType.Wwanpp or IPNetworkInterfaceType.Wwanpp2;
+}
+
+/// <summary>Finds the adapter the connection test probes go out through.</summary>
+public static class ConnectionTestService
+{
+    /// <summary>
+    /// The first adapter that is Up, not loopback and not the tunnel (Wintun/TAP): the rule of
+    /// VpnManager.CurrentNetworkKey. Null when there is none. An index the adapter does not have
+    /// for a family is -1.
+    /// </summary>
+    public static PhysicalInterface? FindPhysicalInterface()
+    {
+        try
+        {
+            var nic = NetworkInterface.GetAllNetworkInterfaces()
+                .FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up
+                    && n.NetworkInterfaceType != IPNetworkInterfaceType.Loopback
+                    && !n.Description.Contains("Wintun", StringComparison.OrdinalIgnoreCase)
+                    && !n.Description.Contains("TAP", StringComparison.OrdinalIgnoreCase));
+            if (nic is null) return null;
+            var p = nic.GetIPProperties();
+            var addresses = p.UnicastAddresses.Select(u => u.Address).ToList();
+            return new PhysicalInterface(
+                nic.Name,
+                nic.NetworkInterfaceType,
+                Index(() => p.GetIPv4Properties()?.Index),
+                addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork),
+                Index(() => p.GetIPv6Properties()?.Index),
+                // A link-local address needs a scope to bind, so only a routable one is used.
+                addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetworkV6 && !a.IsIPv6LinkLocal));
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    // A family the adapter is not configured for throws rather than returning null.
+    static int Index(Func<int?> read)
+    {
+        try { return read() ?? -1; }
+        catch (NetworkInformationException) { return -1; }
+    }
 }
