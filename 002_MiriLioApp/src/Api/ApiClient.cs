@@ -307,7 +307,7 @@ public sealed class ApiClient
     /// Client diagnostics, correlated to THIS device. Best
     /// effort — a failed report must never disrupt the path it describes.
     /// </summary>
-    public async Task ReportClientErrorAsync(string category, string code, string message,
+    public async Task ReportClientErrorAsync(string category, string? code, string message,
         string? nodeId = null, string? transport = null,
         IDictionary<string, string>? context = null, string? token = null)
     {

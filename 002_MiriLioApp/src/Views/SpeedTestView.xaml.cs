@@ -146,7 +146,7 @@ public sealed partial class SpeedTestView : UserControl
             if (SessionStore.Shared.AccessToken is { } token)
                 _ = ApiClient.Shared.ReportClientErrorAsync(
                     "speedtest", null, ex.Message,
-                    transport: _vpn.ActiveTransport, accessToken: token);
+                    transport: _vpn.ActiveTransport, token: token);
         }
         finally
         {
