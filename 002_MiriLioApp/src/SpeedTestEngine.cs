@@ -117,9 +117,9 @@ public sealed class SpeedTestEngine : IDisposable
         protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context) =>
             SerializeToStreamAsync(stream, context, CancellationToken.None);
 
-        protected override bool TryComputeLength(out long length_)
+        protected override bool TryComputeLength(out long size)
         {
-            length_ = length;
+            size = length;
             return true;
         }
     }
