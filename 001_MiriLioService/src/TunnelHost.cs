@@ -74,9 +74,9 @@ internal sealed class TunnelHost(KillSwitch killSwitch) : IDisposable
     public async Task StartAsync(string uri, string nodeLabel, string transport, CancellationToken ct)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        var config = EngineConfig(uri);
         await _cleanup.ConfigureAwait(false);
         await StopAsync(ct).ConfigureAwait(false);
+        var config = EngineConfig(uri);
 
         // Beside the service log: the config carries the route's credentials.
         var configPath = Path.Combine(Path.GetDirectoryName(ServiceLog.LogPath)!, "engine.json");
