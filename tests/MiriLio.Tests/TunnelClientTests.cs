@@ -13,7 +13,13 @@ internal sealed class FakeService : IAsyncDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly Task _loop;
     public ConcurrentQueue<JsonElement> Requests { get; } = new();
-    public Func<JsonElement, object> Reply { get; set; } = _ => new { ok = true, state = "connected" };
+    /// <summary>By default a start is refused, so no tunnel ever comes up and nothing runs the
+    /// app's traffic check, which would leave this machine.</summary>
+    public Func<JsonElement, Task<object>> Reply { get; set; } = r => Answer(r.GetProperty("command").GetString() == "start"
+        ? new { ok = false, error = "no engine in this test" }
+        : new { ok = true, state = "connected" });
+
+    public static Task<object> Answer(object reply) => Task.FromResult(reply);
 
     public FakeService() => _loop = Task.Run(ServeAsync);
 
@@ -21,27 +27,36 @@ internal sealed class FakeService : IAsyncDisposable
 
     private async Task ServeAsync()
     {
+        var serving = new List<Task>();
         while (!_stop.IsCancellationRequested)
         {
-            await using var pipe = new NamedPipeServerStream("MiriLio.Tunnel", PipeDirection.InOut,
+            var pipe = new NamedPipeServerStream("MiriLio.Tunnel", PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            try { await pipe.WaitForConnectionAsync(_stop.Token); } catch (OperationCanceledException) { return; }
-            try
-            {
-                var buf = new byte[65536];
-                var read = 0;
-                JsonElement request;
-                while (true)
-                {
-                    read += await pipe.ReadAsync(buf.AsMemory(read));
-                    try { request = JsonDocument.Parse(buf.AsMemory(0, read)).RootElement.Clone(); break; }
-                    catch (JsonException) { }
-                }
-                Requests.Enqueue(request);
-                await pipe.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(Reply(request)));
-            }
-            catch (IOException) { }
+            try { await pipe.WaitForConnectionAsync(_stop.Token); }
+            catch (OperationCanceledException) { await pipe.DisposeAsync(); break; }
+            serving.Add(Task.Run(() => AnswerAsync(pipe)));
         }
+        await Task.WhenAll(serving);
+    }
+
+    private async Task AnswerAsync(NamedPipeServerStream pipe)
+    {
+        await using var _ = pipe;
+        try
+        {
+            var buf = new byte[65536];
+            var read = 0;
+            JsonElement request;
+            while (true)
+            {
+                read += await pipe.ReadAsync(buf.AsMemory(read));
+                try { request = JsonDocument.Parse(buf.AsMemory(0, read)).RootElement.Clone(); break; }
+                catch (JsonException) { }
+            }
+            Requests.Enqueue(request);
+            await pipe.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(await Reply(request)));
+        }
+        catch (IOException) { }
     }
 
     public async ValueTask DisposeAsync()
@@ -59,9 +74,9 @@ public class TunnelClientTests
     {
         await using var service = new FakeService
         {
-            Reply = r => r.GetProperty("command").GetString() == "killswitch"
+            Reply = r => FakeService.Answer(r.GetProperty("command").GetString() == "killswitch"
                 ? new { ok = true, armed = true, allowLan = false, active = false, error = "no filters" }
-                : new { ok = false, error = "Another Windows user is signed in at this computer." },
+                : new { ok = false, error = "Another Windows user is signed in at this computer." }),
         };
         var client = new TunnelClient();
 
@@ -85,7 +100,7 @@ public class TunnelClientTests
         client.StartWatching();
         await Task.Delay(2500);
         Assert.Empty(drops);
-        service.Reply = _ => new { ok = true, state = "disconnected" };
+        service.Reply = _ => FakeService.Answer(new { ok = true, state = "disconnected" });
         await Task.Delay(2500);
         await Task.Delay(2500);
         var drop = Assert.Single(drops);
