@@ -40,7 +40,48 @@ public static class Loc
         };
 
     private static readonly string[] CountryNames = [];
-    private static readonly Dictionary<string, string[]> Table = new();
+    private static readonly Dictionary<string, string[]> Table = new()
+    {
+        // Keys that are not English sentences themselves: the Best connection screen's.
+        ["best_back"] = ["Back"],
+        ["best_screen_title"] = ["Best connection"],
+        ["best_cancel"] = ["Cancel"],
+        ["best_scan_again"] = ["Scan again"],
+        ["best_failed"] = ["The scan could not run. Check your internet connection and try again."],
+        ["best_too_many"] = ["Too many scans in a short time. Wait a few minutes, then try again."],
+        ["best_reconnect_note"] = ["Your VPN pauses while speeds are tested and comes back when the scan ends."],
+        ["best_all_results"] = ["All results"],
+        ["best_unreachable"] = ["Did not answer ({0})"],
+        ["best_step_check"] = ["Checking servers"],
+        ["best_step_speed"] = ["Testing speed"],
+        ["best_step_done"] = ["Done"],
+        ["best_speed_progress"] = ["Testing speed {0} of {1}: {2} · {3}"],
+        ["best_progress"] = ["{0} of {1} checked"],
+        ["best_for_you"] = ["Best for you"],
+        ["best_ping"] = ["Ping"],
+        ["best_tls"] = ["Handshake"],
+        ["best_download"] = ["Download"],
+        ["best_upload"] = ["Upload"],
+        ["best_connect"] = ["Connect"],
+        ["best_connected"] = ["Connected"],
+        ["best_couldnt_connect"] = ["Couldn't connect"],
+        ["best_empty_title"] = ["Nothing answered"],
+        ["best_empty_body"] = ["No server could be reached from this network. Check your internet connection, then scan again."],
+        ["best_q_excellent"] = ["Excellent"],
+        ["best_q_good"] = ["Good"],
+        ["best_q_fair"] = ["Fair"],
+        ["best_q_poor"] = ["Poor"],
+        ["best_reason_refused"] = ["Refused"],
+        ["best_reason_blocked"] = ["Blocked"],
+        ["best_reason_dns"] = ["Name not found"],
+        ["best_reason_timeout"] = ["No answer"],
+        ["best_ms"] = ["{0} ms"],
+        ["best_mbps"] = ["{0} Mbps"],
+        ["best_ago_now"] = ["just now"],
+        ["best_ago_min"] = ["{0} min ago"],
+        ["best_ago_hour"] = ["{0} h ago"],
+        ["best_ago_day"] = ["{0} d ago"],
+    };
     private static readonly Dictionary<string, string[]> Generated = new();
 
     public static event EventHandler? LanguageChanged;

@@ -66,7 +66,7 @@ public sealed class BestConnectionView : UserControl
         FlowDirection = BestUi.Flow;
 
         // Coalesce scan updates into one render.
-        _renderTimer = DispatcherQueue.GetForCurrentThread().CreateTimer();
+        _renderTimer = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().CreateTimer();
         // About 120 ms bounds the render rate during a scan without visibly lagging behind it.
         _renderTimer.Interval = TimeSpan.FromMilliseconds(120);
         _renderTimer.IsRepeating = false;
@@ -162,7 +162,7 @@ public sealed class BestConnectionView : UserControl
         errorRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         errorRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // The icon sits in the first, auto-sized column; the message wraps in the second.
-        errorRow.Children.Add(BestUi.Icon("\uE7BA", 16, "RedBrush", larger: false));
+        errorRow.Children.Add(BestUi.Icon("\uE7BA", 16, "RedBrush", mirror: false));
         Grid.SetColumn(_errorText, 1);
         errorRow.Children.Add(_errorText);
         _errorCard = new Border
@@ -692,7 +692,7 @@ public sealed class BestConnectionView : UserControl
 
         // Open state comes from _expanded because this row is rebuilt on every render.
         bool open = _expanded.Contains(row.Key);
-        var chevron = BestUi.Icon(open ? "\uE70E" : "\uE70D", 10, "SubtleBrush", larger: false);
+        var chevron = BestUi.Icon(open ? "\uE70E" : "\uE70D", 10, "SubtleBrush", mirror: false);
         Grid.SetColumn(chevron, 3);
         content.Children.Add(chevron);
 

@@ -82,7 +82,7 @@ internal static class BestUi
 
     public static Windows.UI.Text.FontWeight SemiBold => FontWeights.SemiBold;
 
-    public static TextBlock Text(string text, double size = 13, string brush = "TextBrush", bool semiBold = false,
+    public static TextBlock Text(string text, double size = 13, string brush = "TextBrush", bool bold = false,
         bool wrap = false)
     {
         // Single-line text ellipsizes instead of clipping, while wrapped text is never trimmed.
@@ -96,7 +96,7 @@ internal static class BestUi
             VerticalAlignment = VerticalAlignment.Center,
         };
         // The weight is left at its default unless semi-bold is asked for.
-        if (semiBold) block.FontWeight = FontWeights.SemiBold;
+        if (bold) block.FontWeight = FontWeights.SemiBold;
         return block;
     }
 
@@ -118,14 +118,14 @@ internal static class BestUi
         CornerRadius = new CornerRadius(6),
         Padding = new Thickness(8, 3, 8, 3),
         HorizontalAlignment = HorizontalAlignment.Left,
-        Child = Text(Method(transport), 12, "RedBrush", semiBold: true),
+        Child = Text(Method(transport), 12, "RedBrush", bold: true),
     };
 
     public static StackPanel Metric(string label, string value, double valueSize = 17)
     {
         StackPanel panel = new() { Spacing = 2 };
         panel.Children.Add(Text(label, 12, "SubtleBrush"));
-        panel.Children.Add(Text(value, valueSize, semiBold: true));
+        panel.Children.Add(Text(value, valueSize, bold: true));
         // Label and value go into one automation name so a screen reader announces the pair
         // together.
         AutomationProperties.SetName(panel, $"{label} {value}");

@@ -102,7 +102,7 @@ public sealed class DevicesView : UserControl
 
         var redeemRow = new ProfileRow("\uE8EC", Ui.Color("RedColor"), Loc.T("Redeem a Device Code"),
             accessory: ProfileRow.Accessory.Chevron,
-            detail: Loc.T("Add this device to a plan someone is already sharing with you."));
+            subtitle: Loc.T("Add this device to a plan someone is already sharing with you."));
         content.Children.Add(
             Ui.Group(Loc.T("Redeem a Device Code"), Ui.Card(new[] { redeemRow.AsButton(OnRedeem) })));
 
@@ -153,7 +153,7 @@ public sealed class DevicesView : UserControl
             {
                 // A divider goes between rows only, never above the first row.
                 if (i > 0)
-                    _devicesList.Children.Add(Ui.Divider(left: 16));
+                    _devicesList.Children.Add(Ui.Divider(inset: 16));
                 _devicesList.Children.Add(BuildDeviceRow(active[i]));
             }
 

@@ -95,7 +95,7 @@ public sealed partial class ShellView : UserControl
             if (page is BestConnectionView best)
             {
                 best.BackRequested += (_, _) => Navigate("connection");
-                best.ConnectRequested += (_, target) => ConnectTo(target.nodeId, target.transport);
+                best.ConnectRequested += (_, target) => ConnectTo(target.NodeId, target.Transport);
             }
             // Pages are cached by key, so the handlers above are wired only once per page, and
             // revisiting a page keeps its state.

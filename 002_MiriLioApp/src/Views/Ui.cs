@@ -92,9 +92,9 @@ namespace MiriLio.App.Views
         public static global::Windows.UI.Color Telegram { get { return Hex(34, 158, 217); } }
         public static global::Windows.UI.Color Instagram { get { return Hex(225, 48, 108); } }
 
-        public static TextBlock Text(string text, double size = 13, string brush = "TextBrush", bool semiBold = false, bool wrap = false)
+        public static TextBlock Text(string text, double size = 13, string brush = "TextBrush", bool bold = false, bool wrap = false)
         {
-            return BestUi.Text(text, size, brush, semiBold, wrap);
+            return BestUi.Text(text, size, brush, bold, wrap);
         }
 
         public static FontIcon Icon(string glyph, double size, Microsoft.UI.Xaml.Media.Brush brush, bool mirror = false)

@@ -38,9 +38,9 @@ public sealed partial class VpnView : UserControl
     private List<VpnNode> _nodes = new();
     private List<VpnConfig> _configs = new();
 
-    private readonly HomeRow _locationRow = new(Loc.T("Location"), isLink: true);
-    private readonly HomeRow _methodRow = new(Loc.T("Connection method"), isLink: true);
-    private readonly HomeRow _timeRow = new(Loc.T("Time Protected"), isLink: false);
+    private readonly HomeRow _locationRow = new(Loc.T("Location"), chevron: true);
+    private readonly HomeRow _methodRow = new(Loc.T("Connection method"), chevron: true);
+    private readonly HomeRow _timeRow = new(Loc.T("Time Protected"), chevron: false);
     private readonly Border _timeDivider = Ui.Divider(62);
 
     public VpnView()
@@ -469,6 +469,24 @@ public sealed partial class VpnView : UserControl
         PlanStripBadgeText.Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[foreground];
         PlanStripBadge.Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[background];
         PlanStripIcon.Glyph = glyph;
+    }
+
+    /// <summary>
+    /// The plan under the cards: its name on a badge coloured by its state — red once expired,
+    /// green while active — and the Renew button the expiry notice points to.
+    /// </summary>
+    private void UpdatePlanStrip(SubscriptionStatus status)
+    {
+        if (status.IsExpired)
+            SetPlanStripAccent("RedBrush", "RedLightBrush", Ui.GlyphWarning);
+        else if (status.IsActive)
+            SetPlanStripAccent("GreenBrush", "GreenLightBrush", Ui.GlyphShield);
+        else
+            SetPlanStripAccent("MutedBrush", "BgBrush", Ui.GlyphTicket);
+        PlanStripBadgeText.Text = status.IsExpired ? Loc.T("Expired")
+                                : status.IsActive ? (string.IsNullOrWhiteSpace(status.PlanName) ? Loc.T("Active") : status.PlanName)
+                                : Loc.T("No active plan");
+        PlanStrip.Visibility = Visibility.Visible;
     }
 
     /// <summary>
