@@ -5,13 +5,14 @@ using System.IO;
 using System.Runtime.InteropServices;
 using H.NotifyIcon.Core;
 using MiriLio.App.Api;
+using NotifyIcon = H.NotifyIcon.Core.TrayIcon;
 
 namespace MiriLio.App;
 
 /// <summary>
 /// MainWindow's icon in the notification area, next to the clock: a left click opens the
 /// window; its menu opens the window, disconnects, or quits; its tooltip names the VPN's state.
-/// The events come from the icon's own thread.
+/// Made on the window's thread, whose message loop then serves the icon and its menu.
 /// </summary>
 public sealed class TrayIcon : IDisposable
 {
@@ -20,7 +21,7 @@ public sealed class TrayIcon : IDisposable
     readonly PopupMenuItem _toggle = new();
     readonly PopupMenuItem _quit = new();
     // Made by Install, so a failure there stays inside MainWindow's tray setup.
-    TrayIconWithContextMenu? _icon;
+    NotifyIcon? _icon;
 
     public event EventHandler? OpenRequested;
     public event EventHandler? ToggleRequested;
@@ -36,21 +37,26 @@ public sealed class TrayIcon : IDisposable
         _menu.Items.Add(new PopupMenuSeparator());
         _menu.Items.Add(_quit);
 
-        _icon = new TrayIconWithContextMenu
+        var icon = _icon = new NotifyIcon
         {
-            ContextMenu = _menu,
             Icon = LoadAppIcon(),
             // Version 4 icons hide the plain tooltip unless asked for it.
             UseStandardTooltip = true,
         };
-        _icon.MessageWindow.MouseEventReceived += (_, e) =>
+        icon.MessageWindow.MouseEventReceived += (_, e) =>
         {
             if (e.MouseEvent == MouseEvent.IconLeftMouseUp)
                 OpenRequested?.Invoke(this, EventArgs.Empty);
+            else if (e.MouseEvent == MouseEvent.IconRightMouseUp)
+            {
+                // The menu closes on a click elsewhere only when its owner is in front.
+                WindowUtilities.SetForegroundWindow(icon.WindowHandle);
+                _menu.Show(icon.WindowHandle, e.Point.X, e.Point.Y);
+            }
         };
         var vpn = VpnManager.Shared;
         UpdateStatus(vpn.Status, vpn.IsReconnecting, vpn.ConnectedNodeLabel);
-        _icon.Create();
+        icon.Create();
     }
 
     /// <summary>The tooltip and the menu's texts, in the current language. Called from the
