@@ -1,5 +1,3 @@
-// Windows-only, like the window's code-behind: the library the app builds as elsewhere leaves it
-// out (see MiriLio.App.csproj), and ../shared/xamlcheck still compiles it.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
