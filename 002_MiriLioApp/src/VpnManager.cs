@@ -467,6 +467,16 @@ public sealed class VpnManager
     /// <summary>Drop the stale marker, e.g. once a rebuilt config connects.</summary>
     public void ClearStaleConfig() => StaleConfigId = null;
 
+    /// <summary>The first adapter that is up and is neither loopback nor the tunnel.</summary>
+    internal static NetworkInterface? PhysicalAdapter() =>
+        NetworkInterface.GetAllNetworkInterfaces()
+            .FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up
+                && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                // Never the tunnel itself: connecting must not relabel the
+                // network we were on.
+                && !n.Description.Contains("Wintun", StringComparison.OrdinalIgnoreCase)
+                && !n.Description.Contains("TAP", StringComparison.OrdinalIgnoreCase));
+
     /// <summary>
     /// The kind of network this machine is on, for remembering per network.
     /// The interface type is what is available; a change that keeps it
@@ -476,13 +486,7 @@ public sealed class VpnManager
     {
         try
         {
-            var nic = NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up
-                    && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
-                    // Never the tunnel itself: connecting must not relabel the
-                    // network we were on.
-                    && !n.Description.Contains("Wintun", StringComparison.OrdinalIgnoreCase)
-                    && !n.Description.Contains("TAP", StringComparison.OrdinalIgnoreCase));
+            var nic = PhysicalAdapter();
             // No matching interface, or any other type such as cellular, maps to "default".
             return nic?.NetworkInterfaceType switch
             {

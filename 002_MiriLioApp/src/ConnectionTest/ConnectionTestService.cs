@@ -39,19 +39,14 @@ public sealed record PhysicalInterface(
 public static class ConnectionTestService
 {
     /// <summary>
-    /// The first adapter that is Up, not loopback and not the tunnel (Wintun/TAP): the rule of
-    /// VpnManager.CurrentNetworkKey. Null when there is none. An index the adapter does not have
-    /// for a family is -1.
+    /// The adapter VpnManager names the network by (VpnManager.PhysicalAdapter). Null when there
+    /// is none. An index the adapter does not have for a family is -1.
     /// </summary>
     public static PhysicalInterface? FindPhysicalInterface()
     {
         try
         {
-            var nic = NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up
-                    && n.NetworkInterfaceType != IPNetworkInterfaceType.Loopback
-                    && !n.Description.Contains("Wintun", StringComparison.OrdinalIgnoreCase)
-                    && !n.Description.Contains("TAP", StringComparison.OrdinalIgnoreCase));
+            var nic = VpnManager.PhysicalAdapter();
             if (nic is null) return null;
             var p = nic.GetIPProperties();
             var addresses = p.UnicastAddresses.Select(u => u.Address).ToList();
