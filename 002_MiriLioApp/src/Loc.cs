@@ -19,13 +19,13 @@ public static class Loc
     // Order = column order of the translation rows.
     private static readonly string[] Languages = ["en", "fa", "ar", "zh"];
 
-    public static string Language { get; private set; } = "en";
+    public static string Language { get; private set; } = ResolveLanguage();
     public static bool IsRightToLeft => Language is "fa" or "ar";
-    public static CultureInfo Culture { get; private set; } = CultureInfo.InvariantCulture;
+    public static CultureInfo Culture { get; private set; } = ResolveCulture(Language);
 
     /// <summary>How dates are displayed — the UI culture for the language, with the Persian
     /// calendar for Farsi and the Gregorian calendar for Arabic where the culture offers them.</summary>
-    private static CultureInfo DateCulture { get; set; } = CultureInfo.InvariantCulture;
+    private static CultureInfo DateCulture { get; set; } = ResolveDateCulture(Language);
 
     /// <summary>
     /// What the picker offers, in its order, labelled in each language itself.

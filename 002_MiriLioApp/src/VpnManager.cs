@@ -343,6 +343,7 @@ public sealed class VpnManager
                     ConnectedNodeLabel = session.NodeLabel;
                     SpeedTestHost = session.SpeedTestHost;
                     ActiveTransport = route.Transport;
+                    SetError(null);
                     SetStatus(VpnStatus.Connected);
                     CancelReconnect();
                     _tunnel.StartWatching();

@@ -115,6 +115,26 @@ public class AppStateTests
     }
 
     [Fact]
+    public void LanguagePickIsInForceAndSaved()
+    {
+        try
+        {
+            Loc.SetLanguage("fa");
+            Assert.Equal(("fa", true, "fa"), (Loc.Language, Loc.IsRightToLeft, Settings.GetString("app_language")));
+            Assert.Equal("fa", Loc.Culture.TwoLetterISOLanguageName);
+            Loc.SetLanguage("AR-sa");
+            Assert.True(Loc.IsRightToLeft);
+            Loc.SetLanguage("zh", persist: false);
+            Assert.Equal(("zh", false, "ar"), (Loc.Language, Loc.IsRightToLeft, Settings.GetString("app_language")));
+        }
+        finally
+        {
+            Loc.SetLanguage("en");
+            Settings.Remove("app_language");
+        }
+    }
+
+    [Fact]
     public async Task EndpointResolverPrefersTheSettingThenTheSetupCode()
     {
         var resolver = new EndpointResolver();
