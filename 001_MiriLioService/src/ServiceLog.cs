@@ -15,7 +15,7 @@ internal static class ServiceLog
     private const long MaxLogBytes = 2_000_000;
 
     internal static string LogPath { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiriLio", "service.log");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MiriLio", "service.log");
 
     private static readonly bool Echo =
         Environment.GetCommandLineArgs().Contains("--console", StringComparer.OrdinalIgnoreCase);

@@ -16,7 +16,7 @@ public static class Settings
     private static readonly object Lock = new();
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiriLio", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MiriLio", "settings.json");
 
     /// <summary>Null when the key is missing.</summary>
     public static string? GetString(string key)

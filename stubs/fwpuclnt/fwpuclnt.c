@@ -116,6 +116,8 @@ static const char *state_path(void)
         return set;
     if (data && *data) snprintf(path, sizeof path, "%s/MiriLio", data);
     else snprintf(path, sizeof path, "%s/.local/share/MiriLio", home ? home : ".");
+    for (char *p = strchr(path + 1, '/'); p; p = strchr(p + 1, '/'))
+        *p = 0, mkdir(path, 0700), *p = '/';
     mkdir(path, 0700);
     strcat(path, "/wfp.state");
     return path;

@@ -10,7 +10,7 @@ internal static class TestSetup
     {
         var home = Directory.CreateTempSubdirectory("mirilio-tests-").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
     }
 }
 
