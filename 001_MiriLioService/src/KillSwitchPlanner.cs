@@ -143,7 +143,7 @@ internal static class KillSwitchPlanner
 
     private static string Describe(WfpCondition c) => c switch
     {
-        AppIdIs a => "app=" + Path.GetFileName(a.Path),
+        AppIdIs a => "app=" + a.Path,
         LocalInterfaceIs l => $"if=0x{l.Luid:X}",
         IsLoopback => "loopback",
         RemoteAddressIn r => $"remote={r.Network}/{r.PrefixLength}",

@@ -186,8 +186,11 @@ internal sealed class KillSwitchSync
                 // Failures back off 2, 4, 8, 16, then 30 s (32 capped). A success re-asserts every
                 // 2 s.
                 var delay = bounded ? ReassertInterval : TimeSpan.FromSeconds(Math.Min(30, 1 << Math.Min(attempt, 5)));
-                // A release the service confirmed waits for a change, not a timer.
-                if (tried.Armed || !bounded) await _wake.WaitAsync(delay).ConfigureAwait(false);
+                // A release the service confirmed waits for a change, not a timer. One it answered
+                // with another state is retried after the re-assert pause.
+                bool settled;
+                lock (_gate) settled = _confirmed == tried;
+                if (tried.Armed || !bounded || !settled) await _wake.WaitAsync(delay).ConfigureAwait(false);
             }
             catch (Exception x)
             {

@@ -89,6 +89,10 @@ public sealed class VpnManager
     private async Task ConnectCoreAsync(
         string configId, string nodeLabel, string token, string? preferTransport, string? exclusiveTransport)
     {
+        // A route walk still under way, a reconnect's or an earlier connect's, stops at its next
+        // step, and this connect waits for it, so two walks never drive the tunnel at once.
+        _userInitiatedDisconnect = true;
+        await _walk;
         // A disconnect from an earlier session would otherwise abort this walk at its first route.
         _userInitiatedDisconnect = false;
         // Set before SetStatus(Connecting), whose kill-switch sync reads it, so a test connect
@@ -158,7 +162,7 @@ public sealed class VpnManager
                 PreferTransport: prefer,
                 ExclusiveTransport: exclusiveTransport);
 
-            bool connected = await ConnectWithFailoverAsync(_lastSession);
+            bool connected = await (_walk = ConnectWithFailoverAsync(_lastSession));
             if (!connected)
             {
                 // Every tier was refused or timed out: most often the stored
@@ -539,6 +543,8 @@ public sealed class VpnManager
     private bool _hasAttemptedConnection;
     private int _reconnectAttempts;
     private CancellationTokenSource? _reconnectCts;
+    /// <summary>The latest route walk, which a new connect waits out.</summary>
+    private Task<bool> _walk = Task.FromResult(false);
 
     private LastSession? _lastSession;
     private ProbeRunner.Result? _lastProbe;
@@ -546,7 +552,11 @@ public sealed class VpnManager
 
     private const int TrafficProbeTimeoutSeconds = 6;
     private const int TierBudgetSeconds = 40;
-    private const int ProbeBudgetSeconds = 40;
+    /// <summary>
+    /// What the tier budget leaves after a start (the service bounds it at 15 s) and the traffic
+    /// check (up to 13 s), so a slow probe run is abandoned before the tier times out.
+    /// </summary>
+    private const int ProbeBudgetSeconds = 10;
 
     private readonly TunnelClient _tunnel = new();
 
@@ -768,7 +778,7 @@ public sealed class VpnManager
             // A user connect or StopReconnecting during the route refresh clears IsReconnecting,
             // and that ends this attempt.
             if (_userInitiatedDisconnect || !IsReconnecting) return;
-            var connected = await ConnectWithFailoverAsync(session);
+            var connected = await (_walk = ConnectWithFailoverAsync(session));
             if (!connected &&
                 !_userInitiatedDisconnect &&
                 Status == VpnStatus.Disconnected)

@@ -207,6 +207,12 @@ public class AppStateTests
             Assert.Equal((500, null), (plain.StatusCode, plain.Code));
             await serving;
 
+            // The connection is taken but never answered: the client's own timeout is a failure
+            // like any other.
+            var silent = await Assert.ThrowsAsync<ApiException>(() => api.FetchMeAsync("t"));
+            Assert.Equal(0, silent.StatusCode);
+            Assert.Null(api.Resolver.ActiveBase);
+
             listener.Stop();
             var down = await Assert.ThrowsAsync<ApiException>(() => api.FetchMeAsync("t"));
             Assert.Equal(0, down.StatusCode);

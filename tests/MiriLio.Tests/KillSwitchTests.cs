@@ -74,9 +74,14 @@ public sealed class KillSwitchTests : IDisposable
     }
 
     [Fact]
-    public void TheSameStateGivesTheSameSignature() =>
+    public void TheSameStateGivesTheSameSignatureAndAMovedTrustedAppAnother()
+    {
         Assert.Equal(KillSwitchPlanner.Signature(KillSwitchPlanner.Plan(Armed(up: true, lan: false))),
             KillSwitchPlanner.Signature(KillSwitchPlanner.Plan(Armed(up: true, lan: false))));
+        // The same file name in another folder is another program to permit.
+        Assert.NotEqual(KillSwitchPlanner.Signature(KillSwitchPlanner.Plan(Armed(up: true, lan: false))),
+            KillSwitchPlanner.Signature(KillSwitchPlanner.Plan(Armed(up: true, lan: false) with { TrustedApps = ["/srv/mirilio/MiriLio.exe"] })));
+    }
 
     [Fact]
     public void ArmingWhileDownInstallsThePlanAndReleasingRemovesIt()

@@ -90,6 +90,26 @@ public class TunnelClientTests
     }
 
     [Fact]
+    public async Task AReleaseTheServiceAnswersWithAnotherLanFlagIsNotResentAtOnce()
+    {
+        static bool Ours(JsonElement r) => r.GetProperty("command").GetString() == "killswitch" && !r.GetProperty("allowLan").GetBoolean();
+        await using var service = new FakeService
+        {
+            Reply = r => FakeService.Answer(new { ok = true, armed = false, allowLan = true, active = false }),
+        };
+        var sync = new KillSwitchSync(new TunnelClient());
+
+        sync.Want(false, false, urgent: true);
+        await Task.Delay(1000);
+        // Want's own wake may let it go twice; after that the re-assert pause holds it.
+        Assert.InRange(service.Requests.Count(Ours), 1, 2);
+
+        // Confirmed at last, so the loop rests and sends nothing into later tests.
+        service.Reply = r => FakeService.Answer(new { ok = true, armed = false, allowLan = false, active = false });
+        await sync.FlushAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
     public async Task WatchRaisesDisconnectedOnceAndAStoppedWatchRaisesNothing()
     {
         await using var service = new FakeService();

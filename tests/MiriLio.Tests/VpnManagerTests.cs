@@ -69,6 +69,37 @@ public sealed class VpnManagerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AConnectDuringAnotherWalkStartsOnlyOnceThatWalkHasStopped()
+    {
+        var startHeld = new TaskCompletionSource<object>();
+        await using var service = new FakeService
+        {
+            Reply = r => Command(r) == "start" ? startHeld.Task : FakeService.Answer(new { ok = true, state = "connecting" }),
+        };
+        var vpn = VpnManager.Shared;
+        var first = vpn.ConnectAsync(_configId, "Frankfurt 1", _token);
+        var second = Task.CompletedTask;
+        try
+        {
+            for (var i = 0; i < 100 && !service.Commands.Contains("start"); i++)
+                await Task.Delay(100);
+            second = vpn.ConnectAsync(_configId, "Frankfurt 1", _token);
+            for (var i = 0; i < 30 && service.Commands.Count(c => c == "start") < 2; i++)
+                await Task.Delay(100);
+            Assert.Single(service.Commands, c => c == "start");
+        }
+        finally
+        {
+            startHeld.TrySetResult(new { ok = false, error = "engine refused the config" });
+            await Task.WhenAll(first, second);
+        }
+
+        var log = service.Commands.ToList();
+        Assert.InRange(log.IndexOf("stop"), log.IndexOf("start") + 1, log.LastIndexOf("start") - 1);
+        Assert.Equal(VpnStatus.Disconnected, vpn.Status);
+    }
+
+    [Fact]
     public async Task AConnectArmsTheKillSwitchAndDisconnectReleasesItBeforeStopping()
     {
         var startHeld = new TaskCompletionSource<object>();

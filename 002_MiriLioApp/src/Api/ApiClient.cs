@@ -89,17 +89,19 @@ public sealed class ApiClient
             {
                 if (typeof(T) == typeof(Empty)) return (T)(object)new Empty();
                 // For non-Empty types, an empty body is read as "{}", so object responses come
-                // back with default property values instead of null.
-                return JsonSerializer.Deserialize<T>("{}"u8.ToArray(), Json.Options)!;
+                // back with default property values instead of null, and as "[]" for lists.
+                return JsonSerializer.Deserialize<T>(typeof(System.Collections.IEnumerable).IsAssignableFrom(typeof(T))
+                    ? "[]"u8.ToArray() : "{}"u8.ToArray(), Json.Options)!;
             }
             return JsonSerializer.Deserialize<T>(data, Json.Options)!;
         }
         catch (ApiException) { throw; }
-        catch (OperationCanceledException) { throw; }
+        // Only the caller's own cancellation; the client's timeout is a failure like any other.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception e)
         {
-            // Any failure that is not an ApiException or a cancellation drops the cached base, so
-            // the next call resolves again. Status 0 marks "no HTTP status".
+            // Any failure that is not an ApiException or the caller's cancellation drops the
+            // cached base, so the next call resolves again. Status 0 marks "no HTTP status".
             Resolver.Invalidate();
             throw new ApiException(e.Message, 0);
         }

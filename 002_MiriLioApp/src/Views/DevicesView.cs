@@ -451,6 +451,7 @@ public sealed class DevicesView : UserControl
         catch (Exception ex)
         {
             ShowError(Loc.F("Could not create a code. {0}", ex.Message));
+            await LoadAsync();
         }
     }
 

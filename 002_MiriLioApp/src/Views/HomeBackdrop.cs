@@ -543,7 +543,10 @@ public sealed class HomeBackdrop : UserControl
         // transparent.
         if (!_loaded || !PowerOrb.MotionAllowed || brush.Color.A == 0) { brush.Color = to; return; }
 
-        var animation = new ColorAnimation { To = to, Duration = new Duration(TimeSpan.FromSeconds(0.35)), EnableDependentAnimation = true };
+        // The fade lets go at its end and the brush keeps its own value, so a later direct set
+        // shows.
+        var animation = new ColorAnimation { From = brush.Color, To = to, Duration = new Duration(TimeSpan.FromSeconds(0.35)), EnableDependentAnimation = true, FillBehavior = FillBehavior.Stop };
+        brush.Color = to;
         Storyboard.SetTarget(animation, brush);
         Storyboard.SetTargetProperty(animation, "Color");
         var sb = new Storyboard();

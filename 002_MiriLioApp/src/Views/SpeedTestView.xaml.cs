@@ -66,14 +66,15 @@ public sealed partial class SpeedTestView : UserControl
         DispatcherQueue.TryEnqueue(UpdateAvailability);
 
     /// <summary>
-    /// The test needs a live tunnel, an address to reach the test server through, and no run in flight.
+    /// The test needs a live tunnel and an address to reach the test server through. A run in
+    /// flight keeps the button, which then cancels it.
     /// </summary>
     private void UpdateAvailability()
     {
         // No speed-test host counts as not connected, even with the tunnel up.
         var connected = _vpn.Status == VpnStatus.Connected && _vpn.SpeedTestHost is not null;
         NotConnectedBanner.Visibility = connected ? Visibility.Collapsed : Visibility.Visible;
-        RunButton.IsEnabled = connected && !_running;
+        RunButton.IsEnabled = connected || _running;
 
         FooterText.Text = connected
             ? _vpn.ConnectedNodeLabel is { } name
