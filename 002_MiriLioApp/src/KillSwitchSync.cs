@@ -151,6 +151,7 @@ internal sealed class KillSwitchSync
                     _attemptsStarted++;
                 }
                 var bounded = false;
+                var settled = false;
                 try
                 {
                     var reply = await _tunnel.SetKillSwitchAsync(tried.Armed, tried.Lan).ConfigureAwait(false);
@@ -160,6 +161,7 @@ internal sealed class KillSwitchSync
                     // This records the service's state, not the one sent. A mismatch leaves the
                     // desire unconfirmed and is retried.
                     lock (_gate) _confirmed = (reply.Armed, reply.AllowLan);
+                    settled = (reply.Armed, reply.AllowLan) == tried;
                     Report(reply.Armed && reply.Active,
                            reply.Armed && !reply.Active ? (reply.Error ?? "not active") : null);
                 }
@@ -187,10 +189,8 @@ internal sealed class KillSwitchSync
                 // 2 s.
                 var delay = bounded ? ReassertInterval : TimeSpan.FromSeconds(Math.Min(30, 1 << Math.Min(attempt, 5)));
                 // A release the service confirmed waits for a change, not a timer. One it answered
-                // with another state is retried after the re-assert pause.
-                bool settled;
-                lock (_gate) settled = _confirmed == tried;
-                if (tried.Armed || !bounded || !settled) await _wake.WaitAsync(delay).ConfigureAwait(false);
+                // with another state, or did not answer, is retried after the delay.
+                if (tried.Armed || !settled) await _wake.WaitAsync(delay).ConfigureAwait(false);
             }
             catch (Exception x)
             {
