@@ -7,7 +7,7 @@
  * probes for DllImport("fwpuclnt.dll") off Windows; the service build does this on Linux and
  * puts the library beside the service).
  *
- * Exports exactly the 16 functions 001_MiriLioService/src/Wfp.cs imports, with the x64 layouts
+ * Exports exactly the 16 functions MiriLio.Service/src/Wfp.cs imports, with the x64 layouts
  * Wfp.cs marshals. Provider, sublayer and filters are kept in a text state file, so they outlive
  * the process as non-dynamic WFP objects do: $MIRILIO_WFP_STATE, else MiriLio/wfp.state under
  * $XDG_DATA_HOME or ~/.local/share (beside the service log). A transaction works on a copy that
