@@ -2,7 +2,6 @@ namespace MiriLio.Service;
 
 using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 
 /// <summary>
 /// Turns the kill switch state into the WFP filters to install, and describes those filters
@@ -66,19 +65,7 @@ internal static class KillSwitchPlanner
     /// </summary>
     internal static readonly IReadOnlyList<(IPAddress Network, int Prefix)> NdpV6 = [(IPAddress.Parse("fe80::"), 10), (IPAddress.Parse("ff02::"), 16)];
 
-    private static void Permit(string name, byte weight, WfpCondition[] conditions, ref PlanFilters target, ref PlanLayer context) => target.filters.Add(new WfpFilter(name, context.layer, WfpAction.Permit, weight, conditions));
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct PlanFilters
-    {
-        public List<WfpFilter> filters;
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct PlanLayer
-    {
-        public WfpLayer layer;
-    }
+    private static void Permit(string name, byte weight, WfpCondition[] conditions, List<WfpFilter> filters, WfpLayer layer) => filters.Add(new WfpFilter(name, layer, WfpAction.Permit, weight, conditions));
 
     /// <summary>
     /// The filters for a state, layer by layer and highest weight first, so the same state always
@@ -86,41 +73,40 @@ internal static class KillSwitchPlanner
     /// </summary>
     internal static IReadOnlyList<WfpFilter> Plan(KillSwitchState state)
     {
-        var target = new PlanFilters { filters = [] };
+        var filters = new List<WfpFilter>();
         if (!state.Armed)
-            return target.filters;
+            return filters;
 
         foreach (var layer in new[] { WfpLayer.ConnectV4, WfpLayer.AcceptV4, WfpLayer.ConnectV6, WfpLayer.AcceptV6 })
         {
-            var context = new PlanLayer { layer = layer };
             var v6 = layer is WfpLayer.ConnectV6 or WfpLayer.AcceptV6;
             var connect = layer is WfpLayer.ConnectV4 or WfpLayer.ConnectV6;
 
-            Permit("loopback", WeightLoopback, [new IsLoopback()], ref target, ref context);
+            Permit("loopback", WeightLoopback, [new IsLoopback()], filters, layer);
             foreach (var app in state.TrustedApps)
-                Permit("trusted " + Path.GetFileName(app), WeightTrustedApp, [new AppIdIs(app)], ref target, ref context);
+                Permit("trusted " + Path.GetFileName(app), WeightTrustedApp, [new AppIdIs(app)], filters, layer);
             if (state.TunnelLuid is { } luid)
             {
-                Permit("tunnel", WeightTunnel, [new LocalInterfaceIs(luid)], ref target, ref context);
+                Permit("tunnel", WeightTunnel, [new LocalInterfaceIs(luid)], filters, layer);
                 // DNS leaves only through the tunnel while it is up; connect layers only.
                 if (connect)
                     foreach (var protocol in new[] { ProtocolUdp, ProtocolTcp })
-                        target.filters.Add(new WfpFilter("block DNS outside tunnel", layer, WfpAction.Block,
+                        filters.Add(new WfpFilter("block DNS outside tunnel", layer, WfpAction.Block,
                             WeightBlockDnsOutsideTunnel, [new RemotePortIs(53), new ProtocolIs(protocol)]));
             }
 
             // DHCP (v4 client 68, server 67; v6 client 546, server 547) and, on v6, neighbour discovery.
             Permit("DHCP", WeightLinkPlumbing,
                 [new ProtocolIs(ProtocolUdp), new LocalPortIs((ushort)(v6 ? 546 : 68)), new RemotePortIs((ushort)(v6 ? 547 : 67))],
-                ref target, ref context);
+                filters, layer);
             if (v6)
                 foreach (var (network, prefix) in NdpV6)
                     Permit("NDP", WeightLinkPlumbing, [new ProtocolIs(ProtocolIcmpV6), new RemoteAddressIn(network, prefix)],
-                        ref target, ref context);
+                        filters, layer);
 
             if (state.AllowLan)
                 foreach (var (network, prefix) in v6 ? LanV6 : LanV4)
-                    Permit("LAN", WeightLan, [new RemoteAddressIn(network, prefix)], ref target, ref context);
+                    Permit("LAN", WeightLan, [new RemoteAddressIn(network, prefix)], filters, layer);
 
             // With no resolver known, DNS while down is allowed from any program.
             if (state.TunnelLuid is null && connect)
@@ -128,11 +114,11 @@ internal static class KillSwitchPlanner
                     Permit("DNS while down", WeightDnsWhileDown, state.DnsResolverApp is null
                             ? [new RemotePortIs(53), new ProtocolIs(protocol)]
                             : [new AppIdIs(state.DnsResolverApp), new RemotePortIs(53), new ProtocolIs(protocol)],
-                        ref target, ref context);
+                        filters, layer);
 
-            target.filters.Add(new WfpFilter("block all", layer, WfpAction.Block, WeightBlockAll, []));
+            filters.Add(new WfpFilter("block all", layer, WfpAction.Block, WeightBlockAll, []));
         }
-        return target.filters;
+        return filters;
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
@@ -103,15 +104,15 @@ public sealed class PipeServer : IAsyncDisposable
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
             PipeAccessRights.ReadWrite,
-            System.Security.AccessControl.AccessControlType.Allow));
+            AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
             PipeAccessRights.FullControl,
-            System.Security.AccessControl.AccessControlType.Allow));
+            AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             PipeAccessRights.FullControl,
-            System.Security.AccessControl.AccessControlType.Allow));
+            AccessControlType.Allow));
 
         // When running as SYSTEM, make LocalSystem the pipe's owner.
         using (var me = WindowsIdentity.GetCurrent())
@@ -281,19 +282,19 @@ public sealed class PipeServer : IAsyncDisposable
                     var armed    = root.TryGetProperty("armed", out var a) && a.ValueKind == JsonValueKind.True;
                     // Defaults to true: only a literal JSON false turns LAN access off.
                     var allowLan = !root.TryGetProperty("allowLan", out var lan) || lan.ValueKind != JsonValueKind.False;
-                    var ks       = _killSwitch.Configure(armed, allowLan);
+                    var status   = _killSwitch.Configure(armed, allowLan);
                     return JsonSerializer.Serialize(new
                     {
                         ok        = true,
-                        armed     = ks.Armed,
-                        allowLan  = ks.AllowLan,
-                        active    = ks.Active,
-                        error     = ks.Error,
+                        armed     = status.Armed,
+                        allowLan  = status.AllowLan,
+                        active    = status.Active,
+                        error     = status.Error,
                     });
                 }
 
                 case "status":
-                    var ks2 = _killSwitch.Status;
+                    var killSwitchStatus = _killSwitch.Status;
                     var state = _tunnel.State switch
                     {
                         TunnelState.Starting => "connecting",
@@ -307,9 +308,9 @@ public sealed class PipeServer : IAsyncDisposable
                         state,
                         nodeLabel = _tunnel.NodeLabel,
                         transport = _tunnel.Transport,
-                        killSwitchArmed = ks2.Armed,
-                        killSwitchActive = ks2.Active,
-                        killSwitchError = ks2.Error,
+                        killSwitchArmed = killSwitchStatus.Armed,
+                        killSwitchActive = killSwitchStatus.Active,
+                        killSwitchError = killSwitchStatus.Error,
                     });
 
                 default:

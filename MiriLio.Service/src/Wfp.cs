@@ -277,11 +277,11 @@ internal static class Wfp
                 Marshal.WriteByte(v6, 16, (byte)remote.PrefixLength);
                 return Make(ConditionIpRemoteAddress, FwpMatchEqual, FwpV6AddrMask, v6);
             case RemotePortIs remotePort:
-                return Make(ConditionIpRemotePort, FwpMatchEqual, FwpUint16, (nint)remotePort.Port);
+                return Make(ConditionIpRemotePort, FwpMatchEqual, FwpUint16, remotePort.Port);
             case LocalPortIs localPort:
-                return Make(ConditionIpLocalPort, FwpMatchEqual, FwpUint16, (nint)localPort.Port);
+                return Make(ConditionIpLocalPort, FwpMatchEqual, FwpUint16, localPort.Port);
             case ProtocolIs protocol:
-                return Make(ConditionIpProtocol, FwpMatchEqual, FwpUint8, (nint)protocol.Protocol);
+                return Make(ConditionIpProtocol, FwpMatchEqual, FwpUint8, protocol.Protocol);
             default:
                 throw new ArgumentException("unsupported condition " + condition.GetType().Name);
         }
@@ -450,8 +450,7 @@ internal static class Wfp
 
         public nint Struct<T>(T value) where T : struct
         {
-            var size = Marshal.SizeOf<T>();
-            var block = Alloc(size);
+            var block = Alloc(Marshal.SizeOf<T>());
             Marshal.StructureToPtr(value, block, false);
             return block;
         }
