@@ -12,7 +12,7 @@ public partial class App
     /// dropped.</summary>
     private const long MaxLogBytes = 2_000_000;
 
-    private static string LogPath => System.IO.Path.Combine(
+    private static string LogPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiriLio", "startup.log");
 
     /// <summary>
@@ -25,17 +25,17 @@ public partial class App
         {
             lock (LogLock)
             {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LogPath)!);
-                var size = new System.IO.FileInfo(LogPath);
+                Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
+                var logFile = new FileInfo(LogPath);
                 // The size is checked before appending, so the file can pass the cap by one
                 // message before it is cut back.
-                if (size.Exists && size.Length > MaxLogBytes)
+                if (logFile.Exists && logFile.Length > MaxLogBytes)
                 {
                     // Rotate in place: drop the oldest half, keep what's
                     // recent. One file, bounded, always the latest lines.
-                    System.IO.File.WriteAllText(LogPath, ReadTail(MaxLogBytes / 2));
+                    File.WriteAllText(LogPath, ReadTail(MaxLogBytes / 2));
                 }
-                System.IO.File.AppendAllText(LogPath,
+                File.AppendAllText(LogPath,
                     $"{DateTimeOffset.Now:O}  {message}{Environment.NewLine}");
             }
         }
@@ -52,13 +52,13 @@ public partial class App
 
     private static string ReadTail(long maxBytes)
     {
-        if (!System.IO.File.Exists(LogPath)) return "";
-        using var stream = new System.IO.FileStream(
-            LogPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+        if (!File.Exists(LogPath)) return "";
+        using var stream = new FileStream(
+            LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         // Example: a 2,100,000-byte log read with maxBytes 1,000,000 starts at byte 1,100,000.
         var start = Math.Max(0, stream.Length - maxBytes);
-        stream.Seek(start, System.IO.SeekOrigin.Begin);
-        using var reader = new System.IO.StreamReader(stream);
+        stream.Seek(start, SeekOrigin.Begin);
+        using var reader = new StreamReader(stream);
         var text = reader.ReadToEnd();
         // Starting mid-file can land inside a line or a multi-byte UTF-8 character. Dropping
         // everything up to the first newline removes both. A tail with no newline is returned

@@ -32,15 +32,15 @@ public partial class App : Application
     {
         // True when another process had already created the mutex. If creating it fails for any
         // other reason, launch goes on without the machine-wide check.
-        var owner = false;
+        var heldElsewhere = false;
         try
         {
             _running = new Mutex(true, RunningMutexName, out var createdNew);
-            owner = !createdNew;
+            heldElsewhere = !createdNew;
         }
         catch (UnauthorizedAccessException)
         {
-            owner = true; // held by another account — same outcome
+            heldElsewhere = true; // held by another account — same outcome
         }
         catch (Exception ex)
         {
@@ -64,7 +64,7 @@ public partial class App : Application
 
             // This is checked after the redirect, so a second launch by the same user hands over
             // to the running window instead of getting this message box.
-            if (owner)
+            if (heldElsewhere)
             {
                 LogStartup("OnLaunched: another MiriLio copy holds the machine-wide lock — exiting");
                 MessageBoxW(IntPtr.Zero,

@@ -66,7 +66,7 @@ internal sealed class KillSwitchSync
     }
 
     /// <summary>
-    /// Deliver any pending desire and resolve what the service says — bounded by <paramref name="timeout"/>.
+    /// Deliver any pending desire and resolve what the service says — delivered by <paramref name="timeout"/>.
     /// For code that is about to act on the service's state itself.
     /// Always resolves; never throws — nothing pending, or a service that cannot be reached, just returns.
     /// </summary>
@@ -150,12 +150,12 @@ internal sealed class KillSwitchSync
                     _urgent = false;
                     _attemptsStarted++;
                 }
-                var bounded = false;
+                var delivered = false;
                 var settled = false;
                 try
                 {
                     var reply = await _tunnel.SetKillSwitchAsync(tried.Armed, tried.Lan).ConfigureAwait(false);
-                    bounded = true;
+                    delivered = true;
                     attempt = 0;
                     releaseAttempts = 0;
                     // This records the service's state, not the one sent. A mismatch leaves the
@@ -187,7 +187,7 @@ internal sealed class KillSwitchSync
 
                 // Failures back off 2, 4, 8, 16, then 30 s (32 capped). A success re-asserts every
                 // 2 s.
-                var delay = bounded ? ReassertInterval : TimeSpan.FromSeconds(Math.Min(30, 1 << Math.Min(attempt, 5)));
+                var delay = delivered ? ReassertInterval : TimeSpan.FromSeconds(Math.Min(30, 1 << Math.Min(attempt, 5)));
                 // A release the service confirmed waits for a change, not a timer. One it answered
                 // with another state, or did not answer, is retried after the delay.
                 if (tried.Armed || !settled) await _wake.WaitAsync(delay).ConfigureAwait(false);

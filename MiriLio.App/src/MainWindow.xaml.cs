@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -130,7 +131,7 @@ public sealed partial class MainWindow : Window
             {
                 // Only the first returned item is shown in the tray. The unread count comes from
                 // the same response.
-                var page = await Api.ApiClient.Shared.FetchNotificationsAsync(token, 1, default);
+                var page = await Api.ApiClient.Shared.FetchNotificationsAsync(token, 1);
                 if (page.Items.Count > 0)
                     _tray.ShowNotification(page.Items[0].Title, page.Items[0].Body);
                 SessionStore.Shared.UnreadNotificationCount = page.UnreadCount;
@@ -262,21 +263,21 @@ public sealed partial class MainWindow : Window
             }
 
             // Taskbar icon.
-            var ico = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico");
-            if (System.IO.File.Exists(ico)) appWindow.SetIcon(ico);
+            var ico = Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico");
+            if (File.Exists(ico)) appWindow.SetIcon(ico);
         }
         catch (Exception)
         {
         }
     }
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     private static extern uint GetDpiForWindow(IntPtr hwnd);
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     private static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint flags);
 
-    [System.Runtime.InteropServices.DllImport("shcore.dll")]
+    [DllImport("shcore.dll")]
     private static extern int GetDpiForMonitor(IntPtr monitor, int dpiType, out uint dpiX, out uint dpiY);
 
     private readonly TrayIcon _tray = new();

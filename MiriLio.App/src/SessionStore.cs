@@ -118,7 +118,7 @@ public sealed partial class SessionStore : ObservableObject
     private int? _trialDisconnectIntervalMinutes;
 
     [ObservableProperty]
-    private string selectedProtocol = "auto";
+    private string _selectedProtocol = "auto";
 
     private readonly object _registrationLock = new();
     /// <summary>
@@ -226,7 +226,6 @@ public sealed partial class SessionStore : ObservableObject
             DeviceId = reg.Device.Id;
             DeviceIssue = null; CanMoveDeviceHere = false; lock (_registrationLock) _registeredThisSession = true; return null;
         }
-        catch (ApiException ex) { return ex.Message; }
         catch (Exception ex) { return ex.Message; }
     }
 
