@@ -45,11 +45,11 @@ namespace MiriLio.App
             // the default one. The first id present in Zones wins, and null means none is listed.
             foreach (var candidate in IanaCandidates(zoneId, region))
                 if (Zones.TryGetValue(candidate, out var p))
-                    return Project(p.Item1, p.Item2);
+                    return Project(p.lat, p.lon);
             return null;
         }
 
-        private static System.Collections.Generic.IEnumerable<string>
+        private static IEnumerable<string>
             IanaCandidates(string zoneId, string? region)
         {
             // Converting an IANA id as if it were a Windows id fails, so an IANA id only ever
@@ -68,7 +68,7 @@ namespace MiriLio.App
         public static string? PlaceName(string? city, string? displayName)
         {
             // A non-blank city is returned as is, even when Cities has no entry for it.
-            if (!string.IsNullOrWhiteSpace(city)) return city!.Trim();
+            if (!string.IsNullOrWhiteSpace(city)) return city.Trim();
             // Only a whitespace-separated trailing number is removed: "Toronto 12" becomes
             // "Toronto", but "Node7" stays unchanged. A missing or number-only name yields null.
             var name = TrailingNumber().Replace(displayName ?? "", "").Trim();
@@ -107,8 +107,7 @@ namespace MiriLio.App
         {
             if (!string.IsNullOrEmpty(homeCountryCode))
             {
-                var c = ForCountry(homeCountryCode!);
-                if (c is { } home) return home;
+                if (ForCountry(homeCountryCode) is { } home) return home;
             }
             string? region = null;
             // CurrentRegion can throw. A failure leaves region null, which skips the
@@ -152,7 +151,7 @@ namespace MiriLio.App
         /// A country's point is the coordinates of one of its cities (CA is Toronto, US is the
         /// Virginia entry). Country-only nodes therefore stack on that city.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, (double, double)> Countries = new()
+        private static readonly Dictionary<string, (double lat, double lon)> Countries = new()
         {
             ["CA"] = (43.65, -79.38),
             ["DE"] = (50.11, 8.68),
@@ -216,8 +215,8 @@ namespace MiriLio.App
         };
 
         // IANA zone id → a city in that zone.
-        private static readonly System.Collections.Generic.Dictionary<string, (double, double)>
-            Zones = new(System.StringComparer.Ordinal)
+        private static readonly Dictionary<string, (double lat, double lon)>
+            Zones = new(StringComparer.Ordinal)
         {
             ["Asia/Tehran"] = (35.69, 51.39),
             ["America/Toronto"] = (43.65, -79.38),

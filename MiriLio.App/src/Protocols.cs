@@ -24,7 +24,7 @@ public static class Protocols
     public static readonly IReadOnlyList<Method> All = new List<Method>
     {
         new("Auto",  Auto,                    Loc.N("Finds a working method for you"),    false),
-        new("Cyber Red", "reality", Loc.N("Direct"), false),
+        new("Cyber Red", Reality, Loc.N("Direct"), false),
         new("Cyber Red IR", "reality-ir", Loc.N("Direct, alternate route"), false),
         new("Cyber Crimson", "reality-alt", Loc.N("Direct, alternate port"), false),
         new("Cyber SS", "shadowsocks", Loc.N("Direct"), false),

@@ -101,10 +101,10 @@ public sealed class PublicIp
         if (!viaTunnel && answer is { } fresh)
         {
             _lastDirectIp = fresh.Ip;
-            if (fresh.CountryCode is { } prefix && prefix != HomeCountryCode)
+            if (fresh.CountryCode is { } country && country != HomeCountryCode)
             {
-                HomeCountryCode = prefix;
-                Settings.SetString(HomeCountrySetting, prefix);
+                HomeCountryCode = country;
+                Settings.SetString(HomeCountrySetting, country);
             }
         }
 

@@ -100,16 +100,16 @@ internal static class PublicIpLookup
     {
         try
         {
-            foreach (var a in NetworkInterface.GetAllNetworkInterfaces())
+            foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (a.OperationalStatus != OperationalStatus.Up) continue;
-                if (!a.Name.Equals(TunInterfaceName, StringComparison.OrdinalIgnoreCase) && !(a.Description ?? "").Contains(TunInterfaceName, StringComparison.OrdinalIgnoreCase) && !(a.Description ?? "").Contains("Wintun", StringComparison.OrdinalIgnoreCase)) continue;
-                var p = a.GetIPProperties();
-                var address = p.UnicastAddresses.Select(u => u.Address).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && IsTunNetwork(a));
+                if (adapter.OperationalStatus != OperationalStatus.Up) continue;
+                if (!adapter.Name.Equals(TunInterfaceName, StringComparison.OrdinalIgnoreCase) && !(adapter.Description ?? "").Contains(TunInterfaceName, StringComparison.OrdinalIgnoreCase) && !(adapter.Description ?? "").Contains("Wintun", StringComparison.OrdinalIgnoreCase)) continue;
+                var properties = adapter.GetIPProperties();
+                var address = properties.UnicastAddresses.Select(u => u.Address).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && IsTunNetwork(a));
                 if (address is null) continue;
                 // An adapter that vanished between the enumeration and this query is gone, not an error: keep enumerating.
                 int index;
-                try { index = p.GetIPv4Properties()?.Index ?? -1; }
+                try { index = properties.GetIPv4Properties()?.Index ?? -1; }
                 catch (NetworkInformationException) { continue; }
                 if (index < 0) continue;
                 return new TunAdapter(index, address);
@@ -122,7 +122,7 @@ internal static class PublicIpLookup
     // The tunnel's network, 172.19.0.0/30.
     internal static bool IsTunNetwork(IPAddress a)
     {
-        var b = a.GetAddressBytes();
-        return b.Length == 4 && b[0] == 172 && b[1] == 19 && b[2] == 0 && b[3] < 4;
+        var bytes = a.GetAddressBytes();
+        return bytes.Length == 4 && bytes[0] == 172 && bytes[1] == 19 && bytes[2] == 0 && bytes[3] < 4;
     }
 }

@@ -15,9 +15,9 @@ public static class PublicIpTrace
         foreach (var line in body.Split('\n'))
         {
             // Trim strips the '\r' left by CRLF replies. When a key repeats, its last line wins.
-            var l = line.Trim();
-            if (l.StartsWith("ip=", StringComparison.Ordinal)) ip = l[3..].Trim();
-            else if (l.StartsWith("loc=", StringComparison.Ordinal)) loc = l[4..].Trim();
+            var trimmed = line.Trim();
+            if (trimmed.StartsWith("ip=", StringComparison.Ordinal)) ip = trimmed[3..].Trim();
+            else if (trimmed.StartsWith("loc=", StringComparison.Ordinal)) loc = trimmed[4..].Trim();
         }
         if (ip is null || !IsAddress(ip)) return null;
         // The country must be exactly two ASCII letters. For example, "de" becomes "DE".

@@ -30,9 +30,7 @@ public sealed class ApiClient
     /// </summary>
     private async Task<Uri> BaseAsync()
     {
-        var b = Resolver.ActiveBase;
-        if (b is null) b = await Resolver.ResolveAsync().ConfigureAwait(false);
-        return b;
+        return Resolver.ActiveBase ?? await Resolver.ResolveAsync().ConfigureAwait(false);
     }
 
     public Task<Uri> CurrentBaseUrlAsync() => BaseAsync();
@@ -49,13 +47,13 @@ public sealed class ApiClient
         IDictionary<string, string>? query = null,
         string? token = null,
         IDictionary<string, string>? headers = null,
-        System.Threading.CancellationToken ct = default)
+        CancellationToken ct = default)
     {
         var baseUrl = await BaseAsync().ConfigureAwait(false);
         var url = EndpointResolver.Combine(baseUrl, path);
         if (query != null && query.Count > 0)
         {
-            var qs = string.Join("&", System.Linq.Enumerable.Select(query,
+            var qs = string.Join("&", query.Select(
                 kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value)));
             // Appends with "&" when the combined path already has a query. For example, a path
             // ending in "?a=1" with limit=50 becomes "?a=1&limit=50".
@@ -81,8 +79,8 @@ public sealed class ApiClient
             if (code == 401) throw new ApiException(Loc.T("Session expired. Please sign in again."), 401);
             if (code >= 400)
             {
-                var sc = TryReadError(data);
-                throw new ApiException(sc == null ? Loc.F("Server error {0}", code) : Humanize(sc), code, sc);
+                var serverCode = TryReadError(data);
+                throw new ApiException(serverCode == null ? Loc.F("Server error {0}", code) : Humanize(serverCode), code, serverCode);
             }
             // An empty body also takes this path on any 2xx status, not only on 204.
             if (data.Length == 0 || code == 204)
@@ -123,8 +121,8 @@ public sealed class ApiClient
         try
         {
             using var doc = JsonDocument.Parse(raw);
-            if (doc.RootElement.TryGetProperty("error", out var s)) return s.GetString();
-            if (doc.RootElement.TryGetProperty("message", out var m)) return m.GetString();
+            if (doc.RootElement.TryGetProperty("error", out var error)) return error.GetString();
+            if (doc.RootElement.TryGetProperty("message", out var message)) return message.GetString();
         }
         catch { }
         return null;
@@ -165,78 +163,78 @@ public sealed class ApiClient
     }
 
     // ---------------- Auth ----------------
-    public Task<LoginResponse> LoginAsync(string email, string password, System.Threading.CancellationToken ct = default)
+    public Task<LoginResponse> LoginAsync(string email, string password, CancellationToken ct = default)
         => SendAsync<LoginResponse>("auth/login", HttpMethod.Post, new LoginRequest(email, password), ct: ct);
 
     /// <summary>
     /// No device header or fingerprint is sent. Device registration is a separate call.
     /// </summary>
-    public Task<LoginResponse> RegisterAsync(string email, string password, string? fullName, System.Threading.CancellationToken ct = default)
+    public Task<LoginResponse> RegisterAsync(string email, string password, string? fullName, CancellationToken ct = default)
         => SendAsync<LoginResponse>("auth/register", HttpMethod.Post, new RegisterRequest(email, password, fullName), ct: ct);
 
     /// <summary>
     /// No bearer token is sent. The server gets the code plus this device's identity in the body.
     /// </summary>
-    public Task<LoginResponse> CodeLoginAsync(string code, System.Threading.CancellationToken ct = default)
+    public Task<LoginResponse> CodeLoginAsync(string code, CancellationToken ct = default)
         => SendAsync<LoginResponse>("auth/code-login", HttpMethod.Post,
             new { code, fingerprint = DeviceFingerprint, platform = DeviceIdentity.Platform,
                   model = DeviceIdentity.Model, appVersion = DeviceIdentity.AppVersion }, ct: ct);
 
-    public Task<Empty> ResendVerificationAsync(string email, System.Threading.CancellationToken ct = default)
+    public Task<Empty> ResendVerificationAsync(string email, CancellationToken ct = default)
         => SendAsync<Empty>("auth/resend-verification", HttpMethod.Post, new ResendVerificationRequest(email), ct: ct);
 
-    public Task<MeResponse> FetchMeAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<MeResponse> FetchMeAsync(string token, CancellationToken ct = default)
         => SendAsync<MeResponse>("users/me", token: token, ct: ct);
 
-    public Task<Empty> RequestPasswordResetAsync(string email, System.Threading.CancellationToken ct = default)
+    public Task<Empty> RequestPasswordResetAsync(string email, CancellationToken ct = default)
         => SendAsync<Empty>("auth/forgot-password", HttpMethod.Post, new { email }, ct: ct);
 
-    public Task<Empty> ResetPasswordAsync(string email, string code, string newPassword, System.Threading.CancellationToken ct = default)
+    public Task<Empty> ResetPasswordAsync(string email, string code, string newPassword, CancellationToken ct = default)
         => SendAsync<Empty>("auth/reset-password", HttpMethod.Post, new { email, code, newPassword }, ct: ct);
 
-    public Task<Empty> ChangePasswordAsync(string currentPassword, string newPassword, string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> ChangePasswordAsync(string currentPassword, string newPassword, string token, CancellationToken ct = default)
         => SendAsync<Empty>("users/change-password", HttpMethod.Post, new { currentPassword, newPassword }, token: token, ct: ct);
 
-    public Task<Empty> DeleteAccountAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> DeleteAccountAsync(string token, CancellationToken ct = default)
         => SendAsync<Empty>("users/me", HttpMethod.Delete, token: token, ct: ct);
 
-    public Task<SsoTokenResponse> CreateSsoTokenAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<SsoTokenResponse> CreateSsoTokenAsync(string token, CancellationToken ct = default)
         => SendAsync<SsoTokenResponse>("auth/sso-token", HttpMethod.Post, new { }, token: token, ct: ct);
 
-    public Task<Empty> SetPreferredLanguageAsync(string language, string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> SetPreferredLanguageAsync(string language, string token, CancellationToken ct = default)
         => SendAsync<Empty>("users/me/language", HttpMethod.Put, new { language }, token: token, ct: ct);
 
-    public Task<NotificationPreferences> FetchNotificationPreferencesAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<NotificationPreferences> FetchNotificationPreferencesAsync(string token, CancellationToken ct = default)
         => SendAsync<NotificationPreferences>("users/me/notification-preferences", token: token, ct: ct);
 
-    public Task<NotificationPreferences> SetNotificationPreferencesAsync(bool connectionNotifications, string token, System.Threading.CancellationToken ct = default)
+    public Task<NotificationPreferences> SetNotificationPreferencesAsync(bool connectionNotifications, string token, CancellationToken ct = default)
         => SendAsync<NotificationPreferences>("users/me/notification-preferences", HttpMethod.Put,
             new { connectionNotifications }, token: token, ct: ct);
 
     // ---------------- Configs / Nodes / Subscription ----------------
-    public Task<List<VpnConfig>> FetchConfigsAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<List<VpnConfig>> FetchConfigsAsync(string token, CancellationToken ct = default)
         => SendAsync<List<VpnConfig>>("vpn-configs", token: token, ct: ct);
 
-    public Task<List<VpnNode>> FetchNodesAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<List<VpnNode>> FetchNodesAsync(string token, CancellationToken ct = default)
         => SendAsync<List<VpnNode>>("nodes", token: token, ct: ct);
 
-    public Task<SubscriptionStatus> FetchSubscriptionStatusAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<SubscriptionStatus> FetchSubscriptionStatusAsync(string token, CancellationToken ct = default)
         => SendAsync<SubscriptionStatus>("subscriptions/status", token: token, ct: ct);
 
     /// <summary>
     /// The X-Device-Id header is included when a device id is stored, so the server can attribute
     /// the new config to this device.
     /// </summary>
-    public Task<VpnConfig> CreateVpnConfigAsync(string nodeId, string subscriptionId, string? label, string token, System.Threading.CancellationToken ct = default)
+    public Task<VpnConfig> CreateVpnConfigAsync(string nodeId, string subscriptionId, string? label, string token, CancellationToken ct = default)
         => SendAsync<VpnConfig>("vpn-configs", HttpMethod.Post, new { nodeId, subscriptionId, label }, token: token, headers: DeviceIdHeader, ct: ct);
 
-    public Task<ConfigUriResponse> FetchConfigUriAsync(string configId, string token, System.Threading.CancellationToken ct = default)
+    public Task<ConfigUriResponse> FetchConfigUriAsync(string configId, string token, CancellationToken ct = default)
         => SendAsync<ConfigUriResponse>($"vpn-configs/{configId}/uri", token: token, headers: DeviceIdHeader, ct: ct);
 
     /// <summary>Full ranked route list for retry-across-routes. When /routes
     /// is unavailable the call falls back to a synthesized single-element
     /// list from /uri; 401–403/409 are device-owner conditions and rethrow.</summary>
-    public async Task<ConfigRoutesResponse> FetchConfigRoutesAsync(string configId, string token, string? preferTransport = null, System.Threading.CancellationToken ct = default)
+    public async Task<ConfigRoutesResponse> FetchConfigRoutesAsync(string configId, string token, string? preferTransport = null, CancellationToken ct = default)
     {
         try
         {
@@ -294,14 +292,14 @@ public sealed class ApiClient
             // The "??" covers a literal JSON null body. The catch returns an empty list, so a
             // failure and "no probes" look the same to the caller.
             return await SendAsync<List<ConnectionProbe>>("connection-probes",
-                HttpMethod.Get, null, null, token, null).ConfigureAwait(false) ?? new List<ConnectionProbe>();
+                token: token).ConfigureAwait(false) ?? new List<ConnectionProbe>();
         }
         catch { return new List<ConnectionProbe>(); }
     }
 
     /// <summary>Encrypted measurement targets for the given client key.</summary>
     public Task<EncryptedEnvelope> FetchConnectionTestTargetsAsync(string clientKey, string token,
-        System.Threading.CancellationToken ct = default)
+        CancellationToken ct = default)
         => SendAsync<EncryptedEnvelope>("connection-test/targets", HttpMethod.Post,
             new { clientKey }, token: token, ct: ct);
 
@@ -359,14 +357,14 @@ public sealed class ApiClient
     }
 
     // ---------------- Notifications ----------------
-    public Task<NotificationsResponse> FetchNotificationsAsync(string token, int limit = 50, System.Threading.CancellationToken ct = default)
+    public Task<NotificationsResponse> FetchNotificationsAsync(string token, int limit = 50, CancellationToken ct = default)
         => SendAsync<NotificationsResponse>("notifications", query: new Dictionary<string, string> { ["limit"] = limit.ToString() }, token: token, ct: ct);
 
-    public Task<Empty> MarkNotificationsReadAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> MarkNotificationsReadAsync(string token, CancellationToken ct = default)
         => SendAsync<Empty>("notifications/read", HttpMethod.Post, token: token, ct: ct);
 
     // ---------------- Diagnostics ----------------
-    public async Task<string> SendDiagnosticsAsync(string summary, string appLog, string tunnelLog, string token, System.Threading.CancellationToken ct = default)
+    public async Task<string> SendDiagnosticsAsync(string summary, string appLog, string tunnelLog, string token, CancellationToken ct = default)
     {
         // slotId is always sent as an empty string.
         var body = new
@@ -382,58 +380,58 @@ public sealed class ApiClient
     }
 
     // ---------------- Plans / payments / devices ----------------
-    public Task<List<ApiPlan>> FetchPlansAsync(System.Threading.CancellationToken ct = default)
+    public Task<List<ApiPlan>> FetchPlansAsync(CancellationToken ct = default)
         => SendAsync<List<ApiPlan>>("plans", ct: ct);
 
-    public Task<List<ApiPlan>> FetchTrialPlansAsync(System.Threading.CancellationToken ct = default)
+    public Task<List<ApiPlan>> FetchTrialPlansAsync(CancellationToken ct = default)
         => SendAsync<List<ApiPlan>>("plans/trial", ct: ct);
 
-    public Task<List<PlanExtra>> PlansExtrasAsync(System.Threading.CancellationToken ct = default)
+    public Task<List<PlanExtra>> PlansExtrasAsync(CancellationToken ct = default)
         => SendAsync<List<PlanExtra>>("plans/extras", ct: ct);
 
-    public Task<PaymentHistoryDetailedResponse> PaymentsHistoryDetailedAsync(int page, int pageSize, string token, System.Threading.CancellationToken ct = default)
+    public Task<PaymentHistoryDetailedResponse> PaymentsHistoryDetailedAsync(int page, int pageSize, string token, CancellationToken ct = default)
         => SendAsync<PaymentHistoryDetailedResponse>("payments/history/detailed", token: token,
             query: new Dictionary<string, string> { ["page"] = page.ToString(), ["pageSize"] = pageSize.ToString() }, ct: ct);
 
-    public Task<RegisterDeviceResponse> RegisterDeviceAsync(string fingerprint, string platform, string? model, string? appVersion, string token, System.Threading.CancellationToken ct = default)
+    public Task<RegisterDeviceResponse> RegisterDeviceAsync(string fingerprint, string platform, string? model, string? appVersion, string token, CancellationToken ct = default)
         => SendAsync<RegisterDeviceResponse>("devices/register", HttpMethod.Post, new { fingerprint, platform, model, appVersion }, token: token, ct: ct);
 
     /// <summary>
     /// Sends the same body as RegisterDeviceAsync. Only the endpoint differs.
     /// </summary>
-    public Task<RegisterDeviceResponse> TransferDeviceAsync(string fingerprint, string platform, string? model, string? appVersion, string token, System.Threading.CancellationToken ct = default)
+    public Task<RegisterDeviceResponse> TransferDeviceAsync(string fingerprint, string platform, string? model, string? appVersion, string token, CancellationToken ct = default)
         => SendAsync<RegisterDeviceResponse>("devices/transfer", HttpMethod.Post, new { fingerprint, platform, model, appVersion }, token: token, ct: ct);
 
-    public Task<DevicesListResponse> ListDevicesAsync(string token, string? fingerprint = null, System.Threading.CancellationToken ct = default)
+    public Task<DevicesListResponse> ListDevicesAsync(string token, string? fingerprint = null, CancellationToken ct = default)
         => SendAsync<DevicesListResponse>("devices", token: token,
             query: fingerprint is null ? null : new Dictionary<string, string> { ["fingerprint"] = fingerprint }, ct: ct);
 
-    public Task<Empty> RenameDeviceAsync(string deviceId, string name, string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> RenameDeviceAsync(string deviceId, string name, string token, CancellationToken ct = default)
         => SendAsync<Empty>($"devices/{deviceId}", HttpMethod.Patch, new { name }, token: token, ct: ct);
 
-    public Task<Empty> RevokeDeviceAsync(string deviceId, string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> RevokeDeviceAsync(string deviceId, string token, CancellationToken ct = default)
         => SendAsync<Empty>($"devices/{deviceId}/revoke", HttpMethod.Post, token: token, ct: ct);
 
-    public Task<GenerateSlotResponse> GenerateSlotAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<GenerateSlotResponse> GenerateSlotAsync(string token, CancellationToken ct = default)
         => SendAsync<GenerateSlotResponse>("devices/slots/generate", HttpMethod.Post, token: token, ct: ct);
 
-    public Task<DeviceCapacityResponse> FetchDeviceCapacityAsync(string token, System.Threading.CancellationToken ct = default)
+    public Task<DeviceCapacityResponse> FetchDeviceCapacityAsync(string token, CancellationToken ct = default)
         => SendAsync<DeviceCapacityResponse>("devices/capacity", token: token, ct: ct);
 
     /// <summary>
     /// Sends this device's identity along with the code so the server can tie the redemption to it.
     /// </summary>
-    public Task<Empty> RedeemCodeAsync(string code, string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> RedeemCodeAsync(string code, string token, CancellationToken ct = default)
         => SendAsync<Empty>("codes/redeem", HttpMethod.Post,
             new { code, fingerprint = DeviceFingerprint, platform = DeviceIdentity.Platform,
                   model = DeviceIdentity.Model, appVersion = DeviceIdentity.AppVersion }, token: token, ct: ct);
 
-    public Task<Empty> RegenerateSlotCodeAsync(string slotId, string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> RegenerateSlotCodeAsync(string slotId, string token, CancellationToken ct = default)
         => SendAsync<Empty>($"devices/slots/{slotId}/regenerate-code", HttpMethod.Post, token: token, ct: ct);
 
-    public Task<Empty> DeleteSlotAsync(string slotId, string token, System.Threading.CancellationToken ct = default)
+    public Task<Empty> DeleteSlotAsync(string slotId, string token, CancellationToken ct = default)
         => SendAsync<Empty>($"devices/slots/{slotId}", HttpMethod.Delete, token: token, ct: ct);
 
-    public Task<List<PlanExtra>> FetchPlanExtrasAsync(System.Threading.CancellationToken ct = default)
+    public Task<List<PlanExtra>> FetchPlanExtrasAsync(CancellationToken ct = default)
         => SendAsync<List<PlanExtra>>("plans/extras", ct: ct);
 }

@@ -37,7 +37,7 @@ public sealed partial class BestConnectionScanner
             if (includeSpeed && candidates.Count > 0 && CanRunSpeedStep())
             {
                 // The block stays up between the exclusive test tunnels while the user was connected.
-                var hold = new SessionHold { snapshot = _vpn.CaptureSnapshot() };
+                var hold = new SessionHold { Snapshot = _vpn.CaptureSnapshot() };
                 HoldKillSwitchIfConnected(ref hold);
                 try
                 {
@@ -46,8 +46,8 @@ public sealed partial class BestConnectionScanner
                 finally
                 {
                     // The user's own session comes back before the hold is let go.
-                    await _vpn.RestoreSnapshotAsync(hold.snapshot);
-                    if (hold.holding) _vpn.HoldKillSwitch(false);
+                    await _vpn.RestoreSnapshotAsync(hold.Snapshot);
+                    if (hold.Holding) _vpn.HoldKillSwitch(false);
                 }
             }
 

@@ -14,8 +14,8 @@ public sealed partial class BestConnectionScanner
     private void HoldKillSwitchIfConnected(ref SessionHold hold)
     {
         // Holds at most once per session, and only when the VPN was connected beforehand.
-        if (hold.holding || !hold.snapshot.WasConnected) return;
-        hold.holding = true;
+        if (hold.Holding || !hold.Snapshot.WasConnected) return;
+        hold.Holding = true;
         _vpn.HoldKillSwitch(true);
     }
 
@@ -111,33 +111,33 @@ public sealed partial class BestConnectionScanner
         var seen = new HashSet<string>(StringComparer.Ordinal);
         for (var nodeIndex = 0; nodeIndex < targets.Nodes.Count; nodeIndex++)
         {
-            var n = targets.Nodes[nodeIndex];
-            if (string.IsNullOrWhiteSpace(n.NodeId)) continue;
+            var node = targets.Nodes[nodeIndex];
+            if (string.IsNullOrWhiteSpace(node.NodeId)) continue;
 
-            for (var endpointIndex = 0; endpointIndex < n.Methods.Count; endpointIndex++)
+            for (var methodIndex = 0; methodIndex < node.Methods.Count; methodIndex++)
             {
-                var m = n.Methods[endpointIndex];
+                var method = node.Methods[methodIndex];
                 // A method without its own host uses the node address.
-                var host = string.IsNullOrWhiteSpace(m.Host) ? n.Address : m.Host;
-                if (string.IsNullOrWhiteSpace(m.Transport) || string.IsNullOrWhiteSpace(host) ||
-                    m.Port is <= 0 or > 65535) continue;
+                var host = string.IsNullOrWhiteSpace(method.Host) ? node.Address : method.Host;
+                if (string.IsNullOrWhiteSpace(method.Transport) || string.IsNullOrWhiteSpace(host) ||
+                    method.Port is <= 0 or > 65535) continue;
                 // Only the first method per node and transport becomes a row.
-                if (!seen.Add($"{n.NodeId}|{m.Transport}")) continue;
+                if (!seen.Add($"{node.NodeId}|{method.Transport}")) continue;
 
                 // Order keeps the server's sequence: node 2, method 3 gives 203, unique while each
                 // node has fewer than 100 methods.
                 rows.Add(new ScanRow
                 {
-                    NodeId    = n.NodeId,
-                    NodeName  = string.IsNullOrWhiteSpace(n.Name) ? (n.City ?? n.CountryCode ?? "—") : n.Name!,
-                    CountryCode = n.CountryCode ?? "",
-                    City      = n.City,
-                    Transport = m.Transport,
-                    Order     = nodeIndex * 100 + endpointIndex,
+                    NodeId    = node.NodeId,
+                    NodeName  = string.IsNullOrWhiteSpace(node.Name) ? (node.City ?? node.CountryCode ?? "—") : node.Name,
+                    CountryCode = node.CountryCode ?? "",
+                    City      = node.City,
+                    Transport = method.Transport,
+                    Order     = nodeIndex * 100 + methodIndex,
                     Host      = host.Trim(),
-                    Port      = m.Port,
-                    Tls       = m.Tls,
-                    Sni       = string.IsNullOrWhiteSpace(m.Sni) ? null : m.Sni,
+                    Port      = method.Port,
+                    Tls       = method.Tls,
+                    Sni       = string.IsNullOrWhiteSpace(method.Sni) ? null : method.Sni,
                 });
             }
         }
@@ -152,7 +152,7 @@ public sealed partial class BestConnectionScanner
         using var gate = new SemaphoreSlim(Concurrency);
         bool leaked = false;
 
-        async Task OneAsync(string key)
+        async Task ProbeOneAsync(string key)
         {
             await gate.WaitAsync(ct);
             try
@@ -163,12 +163,12 @@ public sealed partial class BestConnectionScanner
                 var i = _rows.FindIndex(r => r.Key == key);
                 if (i < 0) return;
                 var r = _rows[i];
-                var o = await ConnectionProber.ProbeAsync(r.Host, r.Port, r.Tls, r.Sni, via, dns, ct);
-                leaked |= o.ThroughTunnel;
+                var outcome = await ConnectionProber.ProbeAsync(r.Host, r.Port, r.Tls, r.Sni, via, dns, ct);
+                leaked |= outcome.ThroughTunnel;
                 // The lookup is repeated after the await because the list may have been replaced
                 // or rewritten by another probe in the meantime.
                 var j = _rows.FindIndex(x => x.Key == key);
-                if (j >= 0) _rows[j] = _rows[j] with { Status = o.Status, TcpMs = o.TcpMs, TlsMs = o.TlsMs };
+                if (j >= 0) _rows[j] = _rows[j] with { Status = outcome.Status, TcpMs = outcome.TcpMs, TlsMs = outcome.TlsMs };
 
                 Done++;
                 Changed?.Invoke(this, EventArgs.Empty);
@@ -178,7 +178,7 @@ public sealed partial class BestConnectionScanner
 
         // Keys are copied first so probes never enumerate the live list while it is being
         // rewritten.
-        await Task.WhenAll(_rows.Select(r => r.Key).ToList().Select(OneAsync));
+        await Task.WhenAll(_rows.Select(r => r.Key).ToList().Select(ProbeOneAsync));
         return leaked;
     }
 
@@ -371,7 +371,7 @@ public sealed partial class BestConnectionScanner
 
     private struct SessionHold
     {
-        public bool holding;
-        public VpnManager.SessionSnapshot snapshot;
+        public bool Holding;
+        public VpnManager.SessionSnapshot Snapshot;
     }
 }

@@ -29,7 +29,7 @@ public static class ConnectionTestCrypto
 	{
 		// Any envelope version other than 1 is rejected before the key or any base64 field is
 		// parsed.
-		if (envelope.V != 1)
+		if (envelope.V != Version)
 			throw new CryptographicException($"Unsupported envelope version {envelope.V}.");
 
 		using var serverKey = ECDiffieHellman.Create();

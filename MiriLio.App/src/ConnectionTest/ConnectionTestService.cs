@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using IPNetworkInterfaceType = System.Net.NetworkInformation.NetworkInterfaceType;
 
 namespace MiriLio.App.ConnectionTest;
 
@@ -22,7 +21,7 @@ public readonly record struct ProbeOutcome(
 /// </summary>
 public sealed record PhysicalInterface(
     string Name,
-    IPNetworkInterfaceType Type,
+    NetworkInterfaceType Type,
     int IPv4Index,
     IPAddress? IPv4,
     int IPv6Index,
@@ -32,7 +31,7 @@ public sealed record PhysicalInterface(
     /// Computed from Type on every read, so it has no backing field and takes no part in record
     /// equality; every other adapter type counts as non-cellular.
     /// </summary>
-    public bool IsCellular => Type is IPNetworkInterfaceType.Wwanpp or IPNetworkInterfaceType.Wwanpp2;
+    public bool IsCellular => Type is NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2;
 }
 
 /// <summary>Finds the adapter the connection test probes go out through.</summary>

@@ -106,7 +106,7 @@ public static class ScanRanking
 
 		var fastest = measured.Max(r => r.DownMbps!.Value);
 		return measured
-			.Where(r => r.DownMbps!.Value >= fastest * 0.85)
+			.Where(r => r.DownMbps!.Value >= fastest * (1 - SpeedTieFraction))
 			.OrderBy(r => r.TcpMs ?? double.MaxValue)
 			.ThenByDescending(r => r.DownMbps)
 			.First();
