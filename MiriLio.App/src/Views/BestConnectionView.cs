@@ -540,10 +540,10 @@ public sealed class BestConnectionView : UserControl
         if (best.TcpMs is { } bestPing)
         {
             // The ping quality band.
-            var (bfg, bbg) = BestUi.QualityBrushes(bestPing);
+            var (foreground, background) = BestUi.QualityBrushes(bestPing);
             var quality = new Border
             {
-                Background = bbg,
+                Background = background,
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(10, 3, 10, 3),
                 VerticalAlignment = VerticalAlignment.Center,
@@ -552,7 +552,7 @@ public sealed class BestConnectionView : UserControl
                     Text = Loc.T(ScanRanking.QualityKey(bestPing)),
                     FontSize = 12,
                     FontWeight = BestUi.SemiBold,
-                    Foreground = bfg,
+                    Foreground = foreground,
                 },
             };
             Grid.SetColumn(quality, 1);
@@ -678,7 +678,7 @@ public sealed class BestConnectionView : UserControl
 
         // Built once and used as the automation name in both the plain and the expandable form.
         var clause = $"{row.ShortName}, {BestUi.Method(row.Transport)}" +
-                     (row.TcpMs is { } ca ? ", " + Loc.T("best_ping") + " " + BestUi.Ms(ca) : "") +
+                     (row.TcpMs is { } tcpMs ? ", " + Loc.T("best_ping") + " " + BestUi.Ms(tcpMs) : "") +
                      (speed is not null ? ", " + speed.Text : "");
 
         // Mid-scan rows have no chevron, no details and no Connect, only a padded summary with its

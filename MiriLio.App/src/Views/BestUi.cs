@@ -71,11 +71,11 @@ internal static class BestUi
         // A time in the future gives a negative span and reads as "now". Units are truncated, not
         // rounded: 90 seconds gives 1 minute, 59 minutes 59 seconds gives 59 minutes, and 47 hours
         // gives 1 day.
-        TimeSpan d = DateTimeOffset.UtcNow - at;
-        if (d.TotalMinutes < 1) return Loc.T("best_ago_now");
-        if (d.TotalHours < 1) return Loc.F("best_ago_min", (int)d.TotalMinutes);
-        if (d.TotalDays < 1) return Loc.F("best_ago_hour", (int)d.TotalHours);
-        return Loc.F("best_ago_day", (int)d.TotalDays);
+        TimeSpan elapsed = DateTimeOffset.UtcNow - at;
+        if (elapsed.TotalMinutes < 1) return Loc.T("best_ago_now");
+        if (elapsed.TotalHours < 1) return Loc.F("best_ago_min", (int)elapsed.TotalMinutes);
+        if (elapsed.TotalDays < 1) return Loc.F("best_ago_hour", (int)elapsed.TotalHours);
+        return Loc.F("best_ago_day", (int)elapsed.TotalDays);
     }
 
     // -- Element factories ----------------------------------------------------------------------
@@ -155,16 +155,16 @@ internal static class BestUi
         // Every state the template can reach resolves to the app's own transparent/neutral washes,
         // not WinUI's 3% black/white: the press wash layers over the subtle pool-card tile and would
         // go dark off the high-contrast palette.
-        ResourceDictionary r = button.Resources;
+        ResourceDictionary resources = button.Resources;
         // The chained assignment points all six keys at one transparent brush, so the resting,
         // disabled and border states of a row never show a fill or outline.
-        r["ButtonBackground"] = r["ButtonBackgroundDisabled"] = r["ButtonBorderBrush"] =
-            r["ButtonBorderBrushDisabled"] = r["ButtonBorderBrushPointerOver"] = r["ButtonBorderBrushPressed"] = Clear;
-        r["ButtonBackgroundPointerOver"] = RowHover;
-        r["ButtonBackgroundPressed"] = RowPressed;
+        resources["ButtonBackground"] = resources["ButtonBackgroundDisabled"] = resources["ButtonBorderBrush"] =
+            resources["ButtonBorderBrushDisabled"] = resources["ButtonBorderBrushPointerOver"] = resources["ButtonBorderBrushPressed"] = Clear;
+        resources["ButtonBackgroundPointerOver"] = RowHover;
+        resources["ButtonBackgroundPressed"] = RowPressed;
         // Pinning the foreground in every state keeps the row's text from changing colour on hover
         // or press.
-        r["ButtonForeground"] = r["ButtonForegroundPointerOver"] = r["ButtonForegroundPressed"] = Brush("TextBrush");
+        resources["ButtonForeground"] = resources["ButtonForegroundPointerOver"] = resources["ButtonForegroundPressed"] = Brush("TextBrush");
         return button;
     }
 
@@ -189,7 +189,7 @@ internal static class BestUi
     };
 
     /// <summary>The faint mint a test-suggested card sits on so it stands apart from the ordinary
-    /// backup cards around it (#261) — shared by the Best Servers page and the Motion flyout's card
+    /// backup cards around it — shared by the Best Servers page and the Motion flyout's card
     /// carousel, one source of truth rather than the same literal restated in both views. A
     /// hardcoded pair (not a `.ThemeResource`) deliberately: both surfaces are permanently light
     /// regardless of the app-wide Light/Dark switch, so a ThemeResource would only add a jump when
@@ -197,5 +197,5 @@ internal static class BestUi
     public static Brush BestCardBackground { get; } = new SolidColorBrush(ColorHelper.FromArgb(0xFF, 0xF3, 0xFA, 0xF6));
     private static readonly Brush RowHover = new SolidColorBrush(ColorHelper.FromArgb(0xFF, 0xF5, 0xF7, 0xFA));
     private static readonly Brush RowPressed = new SolidColorBrush(ColorHelper.FromArgb(0xFF, 0xEC, 0xF0, 0xF4));
-    private static readonly Brush Clear = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
+    private static readonly Brush Clear = new SolidColorBrush(Colors.Transparent);
 }

@@ -100,7 +100,7 @@ public sealed class DevicesView : UserControl
 
         content.Children.Add(shareStack);
 
-        var redeemRow = new ProfileRow("\uE8EC", Ui.Color("RedColor"), Loc.T("Redeem a Device Code"),
+        var redeemRow = new ProfileRow(Ui.GlyphTicket, Ui.Color("RedColor"), Loc.T("Redeem a Device Code"),
             accessory: ProfileRow.Accessory.Chevron,
             subtitle: Loc.T("Add this device to a plan someone is already sharing with you."));
         content.Children.Add(
@@ -203,7 +203,7 @@ public sealed class DevicesView : UserControl
         var detail = Ui.Text(Describe(device), 12, "MutedBrush", wrap: true);
         // The detail can mix translated text with a left-to-right code, so its reading order
         // follows the flow direction rather than the content.
-        detail.TextReadingOrder = Microsoft.UI.Xaml.TextReadingOrder.UseFlowDirection;
+        detail.TextReadingOrder = TextReadingOrder.UseFlowDirection;
         text.Children.Add(detail);
         grid.Children.Add(text);
 
@@ -885,7 +885,7 @@ public sealed class DevicesView : UserControl
             }
         }
         // Without a usable token the plain URL opens the portal on its sign-in screen.
-        await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
+        await Launcher.LaunchUriAsync(new Uri(url));
     }
 
     private void ShowInfo(string message) => ShowStatus(message, "GreenBrush");

@@ -130,18 +130,18 @@ public sealed class HomeBackdrop : UserControl
 
         _pulseGlow.Stroke = _pulseGlowBrush;
         _pulseGlow.StrokeThickness = 9;
-        _pulseGlow.StrokeStartLineCap = _pulseGlow.StrokeEndLineCap = Microsoft.UI.Xaml.Media.PenLineCap.Round;
+        _pulseGlow.StrokeStartLineCap = _pulseGlow.StrokeEndLineCap = PenLineCap.Round;
 
         _line.Stroke = _lineBrush;
         _line.StrokeThickness = 2;
         // Dash lengths are in multiples of the stroke thickness.
         _line.StrokeDashArray = new DoubleCollection { 2.5, 3.5 };
-        _line.StrokeDashCap = Microsoft.UI.Xaml.Media.PenLineCap.Round;
-        _line.StrokeStartLineCap = _line.StrokeEndLineCap = Microsoft.UI.Xaml.Media.PenLineCap.Round;
+        _line.StrokeDashCap = PenLineCap.Round;
+        _line.StrokeStartLineCap = _line.StrokeEndLineCap = PenLineCap.Round;
 
         _pulse.Stroke = _pulseBrush;
         _pulse.StrokeThickness = 3.5;
-        _pulse.StrokeStartLineCap = _pulse.StrokeEndLineCap = Microsoft.UI.Xaml.Media.PenLineCap.Round;
+        _pulse.StrokeStartLineCap = _pulse.StrokeEndLineCap = PenLineCap.Round;
 
         _canvas.Children.Add(_line);
         _canvas.Children.Add(_pulseGlow);
@@ -295,7 +295,7 @@ public sealed class HomeBackdrop : UserControl
         _canvas.Height = _h;
         // The clip keeps the map, which is 12% wider than the backdrop, and the waves' overhang
         // from painting outside it.
-        _canvas.Clip = new RectangleGeometry { Rect = new Windows.Foundation.Rect(0, 0, _w, _h) };
+        _canvas.Clip = new RectangleGeometry { Rect = new Rect(0, 0, _w, _h) };
 
         // The map is wider than the backdrop by 6% on each side. With w = 1000, _mapX is −60.
         _mapW = _w * 1.12;
@@ -344,7 +344,7 @@ public sealed class HomeBackdrop : UserControl
 
     void LayoutWaves()
     {
-        const double amp = 0.3; // the waves' band is the bottom 30% of the backdrop's height
+        const double band = 0.3; // the waves' band is the bottom 30% of the backdrop's height
         for (int i = 0; i < WaveSpecs.Length; i++)
         {
             var (crest, depth, cycles, _, phase, _) = WaveSpecs[i];
@@ -354,7 +354,7 @@ public sealed class HomeBackdrop : UserControl
 
             // The figure starts at the band's bottom left, runs along the sine, and closes through
             // the bottom right, so the area under the crest is filled.
-            var fig = new PathFigure { StartPoint = new Point(0, _h * amp), IsClosed = true, IsFilled = true };
+            var fig = new PathFigure { StartPoint = new Point(0, _h * band), IsClosed = true, IsFilled = true };
             // The band is built one wavelength wider than the backdrop. A full −wavelength
             // translation then still covers the right edge.
             var right = _w + wavelength; // one wavelength past the right edge, so the drift can slide a whole cycle; the canvas clips it
@@ -363,16 +363,16 @@ public sealed class HomeBackdrop : UserControl
                 var x = right * s / WaveSamples;
                 // The band is 30% of the height. With h = 700 it is 210 px, and the first spec's y
                 // runs 210·(0.42 ± 0.16), from 54.6 to 121.8 px down the band.
-                var y = _h * amp * (crest + depth * Math.Sin(x / _w * Math.PI * 2 * cycles + phase));
+                var y = _h * band * (crest + depth * Math.Sin(x / _w * Math.PI * 2 * cycles + phase));
                 fig.Segments.Add(new LineSegment { Point = new Point(x, y) });
             }
-            fig.Segments.Add(new LineSegment { Point = new Point(right, _h * amp) });
+            fig.Segments.Add(new LineSegment { Point = new Point(right, _h * band) });
 
             _waves[i].Data = new PathGeometry { Figures = { fig } };
             Canvas.SetLeft(_waves[i], 0);
             // The band's top sits at 70% of the height, so its bottom edge meets the backdrop's
             // bottom.
-            Canvas.SetTop(_waves[i], _h - _h * amp);
+            Canvas.SetTop(_waves[i], _h - _h * band);
         }
     }
 
@@ -454,7 +454,7 @@ public sealed class HomeBackdrop : UserControl
         {
             from = you;
             // This clears the 10 px dot, which has a 5 px radius and a 2 px ring.
-            offset = 9;
+            offset = LineInsetFromYou;
         }
         else if (OrbCenter?.Invoke() is { } orb)
         {
@@ -691,8 +691,7 @@ public sealed class HomeBackdrop : UserControl
             pulsing = to > from;
             if (pulsing)
             {
-                var seg = Polyline(from, to);
-                _pulse.Data = seg; _pulseGlow.Data = Polyline(from, to);
+                _pulse.Data = Polyline(from, to); _pulseGlow.Data = Polyline(from, to);
             }
         }
         _pulse.Visibility = pulsing ? Visibility.Visible : Visibility.Collapsed;

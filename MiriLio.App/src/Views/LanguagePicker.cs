@@ -42,7 +42,7 @@ internal static class LanguagePicker
 
         foreach (var choice in Loc.Choices)
         {
-            var (code, native, name) = choice;
+            var (code, menu, label) = choice;
             // Computed once per build. A later language change does not update this row until the
             // list is built again.
             var selected = code == Loc.Language;
@@ -52,8 +52,8 @@ internal static class LanguagePicker
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var pair = new StackPanel { Spacing = 2 };
-            pair.Children.Add(Ui.Text(native, 14, "TextBrush"));
-            pair.Children.Add(Ui.Text(name, 12, "MutedBrush"));
+            pair.Children.Add(Ui.Text(menu, 14, "TextBrush"));
+            pair.Children.Add(Ui.Text(label, 12, "MutedBrush"));
             row.Children.Add(pair);
 
             var check = Ui.Icon("\uE73E", 14, Ui.Brush("RedBrush"));
@@ -68,9 +68,9 @@ internal static class LanguagePicker
                 BorderBrush = Ui.Brush(selected ? "RedBrush" : "BorderBrush2"),
                 Background = Ui.Brush("BgCardBrush"),
             };
-            var tap = Ui.RowButton(row, (_, _) => picked(code), native + ", " + name);
+            var tap = Ui.RowButton(row, (_, _) => picked(code), menu + ", " + label);
             card.Child = tap;
-            AutomationProperties.SetName(tap, native + ", " + name);
+            AutomationProperties.SetName(tap, menu + ", " + label);
             list.Children.Add(card);
         }
         return list;

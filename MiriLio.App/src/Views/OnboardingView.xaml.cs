@@ -23,10 +23,10 @@ public sealed partial class OnboardingView : UserControl
         this.InitializeComponent();
         LocUi.Apply(this);
         EmailText.Text = SessionStore.Shared.Email ?? string.Empty;
-        var languageStep = !SessionStore.Shared.OnboardingComplete;
-        LanguageStep.Visibility = languageStep ? Visibility.Visible : Visibility.Collapsed;
-        VerifyStep.Visibility = languageStep ? Visibility.Collapsed : Visibility.Visible;
-        if (languageStep)
+        var showLanguageStep = !SessionStore.Shared.OnboardingComplete;
+        LanguageStep.Visibility = showLanguageStep ? Visibility.Visible : Visibility.Collapsed;
+        VerifyStep.Visibility = showLanguageStep ? Visibility.Collapsed : Visibility.Visible;
+        if (showLanguageStep)
         {
             // Apply the language pick directly.
             LanguageListHost.Content = LanguagePicker.BuildList(LanguagePicker.Apply);

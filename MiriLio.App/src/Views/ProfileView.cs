@@ -83,23 +83,23 @@ public sealed partial class ProfileView : UserControl
 
         // Shows the cached plan name, or a dash if none is cached; LoadAsync replaces it when the
         // server answers.
-        _planRow = new ProfileRow("\uE735", Ui.Color("AmberColor"), Loc.T("Current Product"), _store.PlanName ?? "—");
+        _planRow = new ProfileRow(Ui.GlyphStar, Ui.Color("AmberColor"), Loc.T("Current Product"), _store.PlanName ?? "—");
         var accountRows = new List<UIElement> { _planRow.Root };
         if (!IsCodeSession)
         {
-            accountRows.Add(new ProfileRow("\uE770", Ui.Color("BlueColor"), Loc.T("Devices"),
+            accountRows.Add(new ProfileRow(Ui.GlyphDevices, Ui.Color("BlueColor"), Loc.T("Devices"),
                 accessory: ProfileRow.Accessory.Chevron).AsButton((_, _) => DevicesRequested?.Invoke(this, EventArgs.Empty)));
-            accountRows.Add(new ProfileRow("\uE77B", Ui.Color("BlueColor"), Loc.T("Manage account"),
+            accountRows.Add(new ProfileRow(Ui.GlyphPerson, Ui.Color("BlueColor"), Loc.T("Manage account"),
                 accessory: ProfileRow.Accessory.External).AsButton(async (_, _) => await OpenPortalAsync("/dashboard/plans")));
         }
-        ContentStack.Children.Add(Ui.Group(Loc.T("Account"), Ui.Card(56, accountRows.ToArray())));
+        ContentStack.Children.Add(Ui.Group(Loc.T("Account"), Ui.Card(Ui.ProfileInset, accountRows.ToArray())));
 
         var settingsRows = new List<UIElement>();
-        settingsRows.Add(new ProfileRow("\uE774", Ui.Color("SkyColor"), Loc.T("Language"),
+        settingsRows.Add(new ProfileRow(Ui.GlyphGlobe, Ui.Color("SkyColor"), Loc.T("Language"),
             Loc.NativeName(Loc.Language), ProfileRow.Accessory.Chevron).AsButton(async (_, _) =>
                 await LanguagePicker.ShowAsync(XamlRoot)));
 
-        _killSwitchRow = new ProfileRow("\uEA18", Ui.Color("GreenColor"), Loc.T("Kill switch"), subtitle: Loc.T("Blocks the internet if the VPN drops, until it reconnects or you disconnect."));
+        _killSwitchRow = new ProfileRow(Ui.GlyphShield, Ui.Color("GreenColor"), Loc.T("Kill switch"), subtitle: Loc.T("Blocks the internet if the VPN drops, until it reconnects or you disconnect."));
         _killSwitchToggle = BestUi.BrandToggle();
         _killSwitchToggle.IsOn = VpnManager.Shared.KillSwitchEnabled;
         _killSwitchToggle.Toggled += OnKillSwitchToggled;
@@ -107,7 +107,7 @@ public sealed partial class ProfileView : UserControl
         _killSwitchRow.Trailing.Content = _killSwitchToggle;
         settingsRows.Add(_killSwitchRow.Root);
 
-        var lanRow = new ProfileRow("\uE968", Ui.Color("BlueColor"), Loc.T("Allow local network"), subtitle: Loc.T("Printers, casting and other devices on your network keep working while the kill switch is on."));
+        var lanRow = new ProfileRow(Ui.GlyphNetwork, Ui.Color("BlueColor"), Loc.T("Allow local network"), subtitle: Loc.T("Printers, casting and other devices on your network keep working while the kill switch is on."));
         _lanToggle = BestUi.BrandToggle();
         _lanToggle.IsOn = VpnManager.Shared.AllowLocalNetwork;
         // Local-network access only applies with the kill switch on, so this toggle is enabled
@@ -120,7 +120,7 @@ public sealed partial class ProfileView : UserControl
         lanRow.Trailing.Content = _lanToggle;
         settingsRows.Add(lanRow.Root);
 
-        _notificationsRow = new ProfileRow("\uEA8F", Ui.Color("RedColor"), Loc.T("Connection notifications"), subtitle: Loc.T("A notification when the VPN connects and the internet works."));
+        _notificationsRow = new ProfileRow(Ui.GlyphBell, Ui.Color("RedColor"), Loc.T("Connection notifications"), subtitle: Loc.T("A notification when the VPN connects and the internet works."));
         _notificationsToggle = BestUi.BrandToggle();
         // Defaults to on until the server preference arrives. If that fetch fails for any reason
         // but a 404, the toggle stays on.
@@ -132,28 +132,28 @@ public sealed partial class ProfileView : UserControl
 
         if (!IsCodeSession)
         {
-            settingsRows.Add(new ProfileRow("\uE8D7", Ui.Color("MutedColor"), Loc.T("Change Password"), accessory: ProfileRow.Accessory.Chevron).AsButton(OnChangePassword));
+            settingsRows.Add(new ProfileRow(Ui.GlyphKey, Ui.Color("MutedColor"), Loc.T("Change Password"), accessory: ProfileRow.Accessory.Chevron).AsButton(OnChangePassword));
         }
-        ContentStack.Children.Add(Ui.Group(Loc.T("Settings"), Ui.Card(56, settingsRows.ToArray())));
+        ContentStack.Children.Add(Ui.Group(Loc.T("Settings"), Ui.Card(Ui.ProfileInset, settingsRows.ToArray())));
 
-        _diagnosticsRow = new ProfileRow("\uE9D9", Ui.Color("RedColor"), Loc.T("Send diagnostics"), subtitle: Loc.T("Sends the app's recent connection log to MiriLio support, to help fix connection problems. It can include the addresses of sites that failed to load."));
+        _diagnosticsRow = new ProfileRow(Ui.GlyphDiagnostic, Ui.Color("RedColor"), Loc.T("Send diagnostics"), subtitle: Loc.T("Sends the app's recent connection log to MiriLio support, to help fix connection problems. It can include the addresses of sites that failed to load."));
         // Keeps a reference to the row's button so it can be disabled while an upload is in
         // flight.
         _diagnosticsButton = _diagnosticsRow.AsButton(OnSendDiagnostics);
 
-        ContentStack.Children.Add(Ui.Group(Loc.T("Support"), Ui.Card(56,
-            LinkRow("\uE724", Ui.Telegram, Loc.T("Chat with us on Telegram"), "@examplesupportbot", "https://t.me/examplesupportbot"),
-            LinkRow("\uE715", Ui.Color("BlueColor"), Loc.T("Contact Us"), "support@vpnservice.example", "mailto:support@vpnservice.example"),
+        ContentStack.Children.Add(Ui.Group(Loc.T("Support"), Ui.Card(Ui.ProfileInset,
+            LinkRow(Ui.GlyphSend, Ui.Telegram, Loc.T("Chat with us on Telegram"), "@examplesupportbot", "https://t.me/examplesupportbot"),
+            LinkRow(Ui.GlyphMail, Ui.Color("BlueColor"), Loc.T("Contact Us"), "support@vpnservice.example", "mailto:support@vpnservice.example"),
             _diagnosticsButton,
-            new ProfileRow("\uE897", Ui.Color("AmberColor"), Loc.T("FAQ"), accessory: ProfileRow.Accessory.Chevron).AsButton(OnShowFaq))));
+            new ProfileRow(Ui.GlyphHelp, Ui.Color("AmberColor"), Loc.T("FAQ"), accessory: ProfileRow.Accessory.Chevron).AsButton(OnShowFaq))));
 
-        ContentStack.Children.Add(Ui.Group(Loc.T("Follow us"), Ui.Card(56,
-            LinkRow("\uE789", Ui.Telegram, Loc.T("Telegram channel"), "@ExampleVPN_News", "https://t.me/ExampleVPN_News"),
-            LinkRow("\uE722", Ui.Instagram, Loc.T("Instagram"), "@examplevpn", "https://www.instagram.com/examplevpn"))));
+        ContentStack.Children.Add(Ui.Group(Loc.T("Follow us"), Ui.Card(Ui.ProfileInset,
+            LinkRow(Ui.GlyphMegaphone, Ui.Telegram, Loc.T("Telegram channel"), "@ExampleVPN_News", "https://t.me/ExampleVPN_News"),
+            LinkRow(Ui.GlyphCamera, Ui.Instagram, Loc.T("Instagram"), "@examplevpn", "https://www.instagram.com/examplevpn"))));
 
-        ContentStack.Children.Add(Ui.Group(Loc.T("Legal"), Ui.Card(56,
-            LinkRow("\uEA18", Ui.Color("MutedColor"), Loc.T("Privacy Policy"), null, "https://vpnservice.example/privacy"),
-            LinkRow("\uE8A5", Ui.Color("MutedColor"), Loc.T("Terms & Conditions"), null, "https://vpnservice.example/terms"))));
+        ContentStack.Children.Add(Ui.Group(Loc.T("Legal"), Ui.Card(Ui.ProfileInset,
+            LinkRow(Ui.GlyphShield, Ui.Color("MutedColor"), Loc.T("Privacy Policy"), null, "https://vpnservice.example/privacy"),
+            LinkRow(Ui.GlyphDocument, Ui.Color("MutedColor"), Loc.T("Terms & Conditions"), null, "https://vpnservice.example/terms"))));
 
         var footer = new StackPanel { Spacing = 10 };
 
@@ -372,7 +372,7 @@ public sealed partial class ProfileView : UserControl
         {
             await ApiClient.Shared.SetNotificationPreferencesAsync(value, token);
         }
-        catch (ApiException e404) when (e404.StatusCode == 404)
+        catch (ApiException ex) when (ex.StatusCode == 404)
         {
             // A 404 on save hides the row, the same as a 404 on load.
             HideNotificationsRow();
@@ -489,7 +489,7 @@ public sealed partial class ProfileView : UserControl
         var list = new StackPanel { Spacing = 4 };
         foreach (var (question, answer) in FaqItems)
         {
-            list.Children.Add(new Microsoft.UI.Xaml.Controls.Expander
+            list.Children.Add(new Expander
             {
                 Header = Loc.T(question),
                 HorizontalAlignment = HorizontalAlignment.Stretch,

@@ -21,7 +21,7 @@ public sealed partial class ShellView : UserControl
     public string CurrentPage => _current;
 
     /// <summary>Raised when the account is deleted from Profile, so the app signs out and returns to login.</summary>
-    public event System.EventHandler? SignedOut;
+    public event EventHandler? SignedOut;
 
     // VPN is the landing page after login.
     public ShellView() : this("vpn")
@@ -79,7 +79,7 @@ public sealed partial class ShellView : UserControl
             // Deleting the account returns to the login screen.
             if (page is ProfileView profile)
             {
-                profile.SignedOut += (_, _) => SignedOut?.Invoke(this, System.EventArgs.Empty);
+                profile.SignedOut += (_, _) => SignedOut?.Invoke(this, EventArgs.Empty);
                 // The manage-devices screen lives in the content area, not a popup.
                 profile.DevicesRequested += (_, _) => Navigate("devices");
             }
@@ -223,7 +223,7 @@ public sealed class PlaceholderView : UserControl
 /// </summary>
 public sealed class SpeedTestPage : UserControl
 {
-    public event System.EventHandler? BackRequested;
+    public event EventHandler? BackRequested;
 
     public SpeedTestPage()
     {
@@ -232,7 +232,7 @@ public sealed class SpeedTestPage : UserControl
 
         var (scroll, stack) = Ui.Page();
         stack.Spacing = 14;
-        stack.Children.Add(Ui.BackHeader(Loc.T("Speed Test"), () => BackRequested?.Invoke(this, System.EventArgs.Empty)));
+        stack.Children.Add(Ui.BackHeader(Loc.T("Speed Test"), () => BackRequested?.Invoke(this, EventArgs.Empty)));
         stack.Children.Add(Ui.Text(Loc.T("Measure this connection's download and upload speed."), 13, "MutedBrush", false, true));
         stack.Children.Add(test);
         Content = scroll;
@@ -240,12 +240,12 @@ public sealed class SpeedTestPage : UserControl
         KeyDown += OnKeyDown;
     }
 
-    private void OnKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    private void OnKeyDown(object sender, KeyRoutedEventArgs e)
     {
         // Escape behaves like the back button while focus is inside this page. Marking it handled
         // stops the key from bubbling further.
         if (e.Key != Windows.System.VirtualKey.Escape) return;
-        BackRequested?.Invoke(this, System.EventArgs.Empty);
+        BackRequested?.Invoke(this, EventArgs.Empty);
         e.Handled = true;
     }
 }

@@ -168,7 +168,7 @@ public sealed partial class SpeedTestView : UserControl
     private IProgress<SpeedTestEngine.Progress> ProgressReporter() =>
         new Progress<SpeedTestEngine.Progress>(p =>
         {
-            // Sequential phases — one fraction is enough for the ring.
+            // Sequential phases — one fraction is enough for the bar.
             LiveValue.Text = p.Mbps.ToString("0.0", Loc.Culture);
             // The bar's range is 0 to 1, so out-of-range fractions are pinned to an end.
             PhaseProgress.Value = Math.Clamp(p.Fraction, 0, 1);
@@ -191,7 +191,7 @@ public sealed partial class SpeedTestView : UserControl
         LiveUnit.Text = unit;
         // Done and Stopped leave the bar for the caller to set.
         if (phase is Phase.Ping or Phase.Download or Phase.Upload)
-            PhaseProgress.Value = 0; // a fresh ring for the new phase
+            PhaseProgress.Value = 0; // a fresh bar for the new phase
     }
 
     // ------------------------------------------------------------------

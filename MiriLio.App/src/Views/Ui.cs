@@ -51,33 +51,33 @@ namespace MiriLio.App.Views
         /// </summary>
         public const double ProfileInset = 56.0;
 
-        public static Microsoft.UI.Xaml.Media.Brush Brush(string key)
+        public static Brush Brush(string key)
         {
             // The resource is cast directly, so a key holding another type throws
             // InvalidCastException.
-            return (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources[key];
+            return (Brush)Application.Current.Resources[key];
         }
 
         public static Style Style(string key)
         {
-            return (Style)Microsoft.UI.Xaml.Application.Current.Resources[key];
+            return (Style)Application.Current.Resources[key];
         }
 
-        public static global::Windows.UI.Color Color(string key)
+        public static Windows.UI.Color Color(string key)
         {
-            return (global::Windows.UI.Color)Microsoft.UI.Xaml.Application.Current.Resources[key];
+            return (Windows.UI.Color)Application.Current.Resources[key];
         }
 
         /// <summary>
         /// Alpha is always 255, so these colours are fully opaque. Translucency comes from the
         /// brush opacity in Solid.
         /// </summary>
-        public static global::Windows.UI.Color Hex(byte r, byte g, byte b)
+        public static Windows.UI.Color Hex(byte r, byte g, byte b)
         {
             return ColorHelper.FromArgb(255, r, g, b);
         }
 
-        public static SolidColorBrush Solid(global::Windows.UI.Color color, double opacity = 1.0)
+        public static SolidColorBrush Solid(Windows.UI.Color color, double opacity = 1.0)
         {
             var brush = new SolidColorBrush(color);
             // Opacity is set on the brush and not on the colour, so the same tint can be used at
@@ -89,15 +89,15 @@ namespace MiriLio.App.Views
         /// <summary>
         /// Fixed values, not theme resources, so they stay the same in every theme.
         /// </summary>
-        public static global::Windows.UI.Color Telegram { get { return Hex(34, 158, 217); } }
-        public static global::Windows.UI.Color Instagram { get { return Hex(225, 48, 108); } }
+        public static Windows.UI.Color Telegram { get { return Hex(34, 158, 217); } }
+        public static Windows.UI.Color Instagram { get { return Hex(225, 48, 108); } }
 
         public static TextBlock Text(string text, double size = 13, string brush = "TextBrush", bool bold = false, bool wrap = false)
         {
             return BestUi.Text(text, size, brush, bold, wrap);
         }
 
-        public static FontIcon Icon(string glyph, double size, Microsoft.UI.Xaml.Media.Brush brush, bool mirror = false)
+        public static FontIcon Icon(string glyph, double size, Brush brush, bool mirror = false)
         {
             var icon = new FontIcon { Glyph = glyph, FontSize = size };
             icon.Foreground = brush;
@@ -120,7 +120,7 @@ namespace MiriLio.App.Views
         }
 
         // The rounded coloured tile on each row of the home screen.
-        public static Border HomeIcon(string glyph, global::Windows.UI.Color tint)
+        public static Border HomeIcon(string glyph, Windows.UI.Color tint)
         {
             // A 36 square tile: the background carries the tint at 12 percent, and the glyph
             // carries it at full strength.
@@ -156,7 +156,7 @@ namespace MiriLio.App.Views
         }
 
         // A small coloured tile used by the profile rows.
-        public static Border RowIcon(string glyph, global::Windows.UI.Color tint)
+        public static Border RowIcon(string glyph, Windows.UI.Color tint)
         {
             // A solid tint behind a white glyph, smaller than the home tile.
             return new Border
@@ -282,7 +282,7 @@ namespace MiriLio.App.Views
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var back_button = new Button
+            var backButton = new Button
             {
                 Style = Style("IconButtonStyle"),
                 Width = 34,
@@ -290,12 +290,12 @@ namespace MiriLio.App.Views
                 Content = Icon("\uE72B", 16, Brush("TextBrush"), true),
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            AutomationProperties.SetName(back_button, Loc.T("best_back"));
-            ToolTipService.SetToolTip(back_button, Loc.T("best_back"));
+            AutomationProperties.SetName(backButton, Loc.T("best_back"));
+            ToolTipService.SetToolTip(backButton, Loc.T("best_back"));
             // Sender and arguments are dropped, so back must be non-null by the time the button is
             // clicked.
-            back_button.Click += (_, _) => back();
-            grid.Children.Add(back_button);
+            backButton.Click += (_, _) => back();
+            grid.Children.Add(backButton);
 
             var label = Text(title, 24, "TextBrush", true);
             label.FontWeight = FontWeights.Bold;
@@ -335,9 +335,9 @@ namespace MiriLio.App.Views
             {
                 // Any exception, such as the clipboard being unavailable, turns into false, so
                 // callers decide what feedback to show.
-                var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
+                var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
                 package.SetText(text);
-                global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+                Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
                 return true;
             }
             catch
@@ -347,7 +347,7 @@ namespace MiriLio.App.Views
         }
 
         // The icon and colour each connection method is known by.
-        public static (string Glyph, global::Windows.UI.Color Color) MethodIcon(string key)
+        public static (string Glyph, Windows.UI.Color Color) MethodIcon(string key)
         {
             // Keys are matched exactly and case-sensitively. Null or unknown keys fall through to
             // the default icon and colour.
@@ -450,7 +450,7 @@ namespace MiriLio.App.Views
         public Button Button { get; }
         public TextBlock Subtitle { get; }
 
-        public ToolRow(string glyph, global::Windows.UI.Color tint, string title, string subtitle, RoutedEventHandler click)
+        public ToolRow(string glyph, Windows.UI.Color tint, string title, string subtitle, RoutedEventHandler click)
         {
             var grid = new Grid { ColumnSpacing = 12, Padding = new Thickness(14, 12, 14, 12) };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -488,7 +488,7 @@ namespace MiriLio.App.Views
         public TextBlock Value { get; }
         public ContentControl Trailing { get; }
 
-        public ProfileRow(string glyph, global::Windows.UI.Color tint, string title, string value = null, Accessory accessory = Accessory.Chevron, string subtitle = null)
+        public ProfileRow(string glyph, Windows.UI.Color tint, string title, string value = null, Accessory accessory = Accessory.Chevron, string subtitle = null)
         {
             Root = new Grid { ColumnSpacing = 12, Padding = new Thickness(14, 11, 14, 11), Background = new SolidColorBrush(Colors.Transparent) };
             Root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

@@ -41,7 +41,7 @@ public sealed partial class VpnView : UserControl
     private readonly HomeRow _locationRow = new(Loc.T("Location"), chevron: true);
     private readonly HomeRow _methodRow = new(Loc.T("Connection method"), chevron: true);
     private readonly HomeRow _timeRow = new(Loc.T("Time Protected"), chevron: false);
-    private readonly Border _timeDivider = Ui.Divider(62);
+    private readonly Border _timeDivider = Ui.Divider(Ui.HomeInset);
 
     public VpnView()
     {
@@ -63,7 +63,7 @@ public sealed partial class VpnView : UserControl
             try
             {
                 return OrbFrame.TransformToVisual(Backdrop).TransformPoint(
-                    new global::Windows.Foundation.Point(
+                    new Windows.Foundation.Point(
                         OrbFrame.ActualWidth / 2, OrbFrame.ActualHeight / 2));
             }
             catch (ArgumentException) { return null; }
@@ -124,7 +124,7 @@ public sealed partial class VpnView : UserControl
         KeyDown += (_, e) =>
         {
             // The method picker is checked first, so Escape closes it before the location picker.
-            if (e.Key != global::Windows.System.VirtualKey.Escape)
+            if (e.Key != Windows.System.VirtualKey.Escape)
                 return;
             if (ProtocolPanel.Visibility == Visibility.Visible)
             {
@@ -154,7 +154,7 @@ public sealed partial class VpnView : UserControl
 
         // The clock is the row's value line: "Time Protected" reads as the label next to a
         // duration counting up — the MarinVPN "Time Protected" treatment.
-        _timeRow.Leading.Content = Ui.HomeIcon("\uE823", Ui.Color("GreenColor"));
+        _timeRow.Leading.Content = Ui.HomeIcon(Ui.GlyphClock, Ui.Color("GreenColor"));
         _timeRow.ValueLine.Children.Clear();
         _timeRow.ValueLine.Children.Add(new ElapsedClock());
 
@@ -181,7 +181,7 @@ public sealed partial class VpnView : UserControl
         _timeDivider.Visibility = _timeRow.Root.Visibility;
     }
 
-    private const string _nodeTemplate = """
+    private const string NodeTemplate = """
         <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation">
           <Grid Opacity="{Binding Opacity}">
             <Grid.ColumnDefinitions>
@@ -202,14 +202,14 @@ public sealed partial class VpnView : UserControl
     {
         // The template binds by property name to NodeItem. Renaming those properties breaks the
         // row at runtime, not at compile time.
-        NodeList.ItemTemplate = (DataTemplate)XamlReader.Load(_nodeTemplate);
+        NodeList.ItemTemplate = (DataTemplate)XamlReader.Load(NodeTemplate);
     }
 
     /// <summary>
     /// One row per connection method, with a check behind the current pick
     /// (MarinVPN's checkmark).
     /// </summary>
-    private const string _methodTemplate = """
+    private const string MethodTemplate = """
         <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation">
           <Grid Opacity="{Binding Opacity}">
             <Grid.ColumnDefinitions>
@@ -232,7 +232,7 @@ public sealed partial class VpnView : UserControl
     private void BuildMethodTemplate()
     {
         // Bound by name to MethodItem's properties, as with the node template.
-        ProtocolList.ItemTemplate = (DataTemplate)XamlReader.Load(_methodTemplate);
+        ProtocolList.ItemTemplate = (DataTemplate)XamlReader.Load(MethodTemplate);
     }
 
     /// <summary>
@@ -430,7 +430,7 @@ public sealed partial class VpnView : UserControl
 
         if (_store.RecentNodeId == null)
         {
-            _locationRow.Leading.Content = Ui.HomeIcon("\uE945", Ui.Color("GreenColor"));
+            _locationRow.Leading.Content = Ui.HomeIcon(Ui.GlyphBolt, Ui.Color("GreenColor"));
             _locationRow.Value.Text = Loc.T("Auto");
             _locationRow.Value.Foreground = Ui.Brush("TextBrush");
             _locationRow.SetDetail(autoName == null ? null : Loc.F("Fastest now: {0}", Loc.Isolate(autoName)), "MutedBrush");
@@ -445,7 +445,7 @@ public sealed partial class VpnView : UserControl
         {
             // The server left the list: name what happened instead of showing another node
             // under its flag. The next pick re-enables it.
-            _locationRow.Leading.Content = Ui.HomeIcon("\uE707", Ui.Color("MutedColor"));
+            _locationRow.Leading.Content = Ui.HomeIcon(Ui.GlyphPin, Ui.Color("MutedColor"));
             // An empty list (not loaded or failed) shows a dash rather than asking to choose from
             // nothing.
             _locationRow.Value.Text = _nodes.Count == 0 ? "—" : Loc.T("Choose a location");
@@ -464,10 +464,10 @@ public sealed partial class VpnView : UserControl
     /// </summary>
     private void SetPlanStripAccent(string foreground, string background, string glyph)
     {
-        PlanStripIcon.Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[foreground];
-        PlanStripIconBg.Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[background];
-        PlanStripBadgeText.Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[foreground];
-        PlanStripBadge.Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[background];
+        PlanStripIcon.Foreground = (Brush)Application.Current.Resources[foreground];
+        PlanStripIconBg.Background = (Brush)Application.Current.Resources[background];
+        PlanStripBadgeText.Foreground = (Brush)Application.Current.Resources[foreground];
+        PlanStripBadge.Background = (Brush)Application.Current.Resources[background];
         PlanStripIcon.Glyph = glyph;
     }
 
@@ -515,7 +515,7 @@ public sealed partial class VpnView : UserControl
                 // The page opens either way.
             }
         }
-        await global::Windows.System.Launcher.LaunchUriAsync(new Uri(target));
+        await Windows.System.Launcher.LaunchUriAsync(new Uri(target));
     }
 
     // ---- move device ----------------------------------------------------------------------
@@ -1022,7 +1022,7 @@ public sealed partial class VpnView : UserControl
 
     private static Brush Res(string key)
     {
-        return (Brush)Microsoft.UI.Xaml.Application.Current.Resources[key];
+        return (Brush)Application.Current.Resources[key];
     }
 
     private void ApplyStatus(VpnStatus status)
