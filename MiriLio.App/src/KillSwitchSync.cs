@@ -66,7 +66,7 @@ internal sealed class KillSwitchSync
     }
 
     /// <summary>
-    /// Deliver any pending desire and resolve what the service says — delivered by <paramref name="timeout"/>.
+    /// Deliver any pending desire and resolve what the service says — bounded by <paramref name="timeout"/>.
     /// For code that is about to act on the service's state itself.
     /// Always resolves; never throws — nothing pending, or a service that cannot be reached, just returns.
     /// </summary>
