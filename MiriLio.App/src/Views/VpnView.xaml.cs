@@ -464,10 +464,10 @@ public sealed partial class VpnView : UserControl
     /// </summary>
     private void SetPlanStripAccent(string foreground, string background, string glyph)
     {
-        PlanStripIcon.Foreground = (Brush)Application.Current.Resources[foreground];
-        PlanStripIconBg.Background = (Brush)Application.Current.Resources[background];
-        PlanStripBadgeText.Foreground = (Brush)Application.Current.Resources[foreground];
-        PlanStripBadge.Background = (Brush)Application.Current.Resources[background];
+        PlanStripIcon.Foreground = Ui.Brush(foreground);
+        PlanStripIconBg.Background = Ui.Brush(background);
+        PlanStripBadgeText.Foreground = Ui.Brush(foreground);
+        PlanStripBadge.Background = Ui.Brush(background);
         PlanStripIcon.Glyph = glyph;
     }
 
@@ -1020,11 +1020,6 @@ public sealed partial class VpnView : UserControl
         // Status text switches between "reconnecting" wording and kill-switch wording.
         DispatcherQueue.TryEnqueue(() => ApplyStatus(_vpn.Status));
 
-    private static Brush Res(string key)
-    {
-        return (Brush)Application.Current.Resources[key];
-    }
-
     private void ApplyStatus(VpnStatus status)
     {
         // Re-enabled first because ApplyCooldown at the end may disable it again. Moving this
@@ -1040,7 +1035,7 @@ public sealed partial class VpnView : UserControl
             HideError();
             HideMethodWarning();
             StatusLabel.Text = Loc.T("Reconnecting…");
-            StatusLabel.Foreground = Res("TextBrush");
+            StatusLabel.Foreground = Ui.Brush("TextBrush");
             SetStatusDetail(_vpn.KillSwitchHolding
                 ? Loc.T("Internet blocked until VPN reconnects — click to stop")
                 : Loc.T("Trying to restore your connection — click to stop"));
@@ -1057,13 +1052,13 @@ public sealed partial class VpnView : UserControl
         UpdateProtocolLabel();
         RefreshMethodList();
         SetStatusDetail(null);
-        StatusLabel.Foreground = Res("TextBrush");
+        StatusLabel.Foreground = Ui.Brush("TextBrush");
 
         switch (status)
         {
     case VpnStatus.Connected:
         StatusLabel.Text = Loc.T("Protected");
-        StatusLabel.Foreground = Res("GreenBrush");
+        StatusLabel.Foreground = Ui.Brush("GreenBrush");
         SetPowerColour("GreenGradientBrush", "GreenBrush");
         ApplyOrb(PowerOrb.Phase.Protected);
         HideError();
@@ -1080,7 +1075,7 @@ public sealed partial class VpnView : UserControl
         break;
     case VpnStatus.MethodUnavailable:
         StatusLabel.Text = Loc.T("Method Not Working");
-        StatusLabel.Foreground = Res("AmberBrush");
+        StatusLabel.Foreground = Ui.Brush("AmberBrush");
         SetPowerColour("AmberGradientBrush", "AmberBrush");
         ApplyOrb(PowerOrb.Phase.Attention, true);
         HideError();
@@ -1130,7 +1125,7 @@ public sealed partial class VpnView : UserControl
     /// </summary>
     private void SetPowerColour(string fillKey, string ringKey)
     {
-        PowerButton.Background = Res(fillKey);
+        PowerButton.Background = Ui.Brush(fillKey);
     }
 
     private void OnWindowVisibilityChanged(object? sender, WindowVisibilityChangedEventArgs args)
